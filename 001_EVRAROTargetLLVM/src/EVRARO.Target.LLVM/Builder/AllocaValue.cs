@@ -1,0 +1,23 @@
+using JetBrains.Annotations;
+using LLVMSharp.Interop;
+
+namespace EVRARO.Target.LLVM.Builder
+{
+    internal class AllocaValue : LLVMValue
+    {
+        public AllocaValue(LLVMValueRef @ref, [NotNull] ILLVMType type, bool doImplicitDeref, bool useReferenceSemantic = false) : base(@ref, type, doImplicitDeref, useReferenceSemantic)
+        {
+            UseBigEndian = false;
+            BitOffset    = -1;
+        }
+
+        public AllocaValue(LLVMValueRef @ref, [NotNull] ILLVMType type, bool useBigEndian, int bitOffset, bool doImplicitDeref, bool useReferenceSemantic = false) : base(@ref, type, doImplicitDeref, useReferenceSemantic)
+        {
+            UseBigEndian = useBigEndian;
+            BitOffset    = bitOffset;
+        }
+
+        public bool UseBigEndian { get; }
+        public int BitOffset { get; }
+    }
+}
