@@ -29,5 +29,12 @@ namespace EVRARO.Target.LLVM.Builder.OOP
             tableType.EntryCount = entries.Count;
             return tableType;
         }
+
+        private LLVMInterfaceTable(in FullyQualifiedName name, LLVMTypeRef arrayType, [NotNull] ILLVMType entryType, [NotNull] LLVMArrayDimension dimension)
+            : base(in name, arrayType, entryType, dimension)
+        {
+        }
+
+        public int EntryCount { get; private set; }
     }
 }

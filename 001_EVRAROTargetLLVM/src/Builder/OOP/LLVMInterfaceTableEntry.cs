@@ -34,6 +34,10 @@ namespace EVRARO.Target.LLVM.Builder.OOP
             return type;
         }
 
+        private LLVMInterfaceTableEntry(in FullyQualifiedName name, LLVMTypeRef @struct) : base(in name, @struct)
+        {
+        }
+
         [NotNull] public LLVMStructField DescriptorOffset => GetMember("$offset");
         [NotNull] public LLVMStructField TypeInfo => GetMember("$type_id");
         [NotNull] public LLVMStructField DescriptorInstance => GetMember("$itf_desc");

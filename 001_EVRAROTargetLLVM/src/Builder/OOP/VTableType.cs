@@ -22,6 +22,17 @@ namespace EVRARO.Target.LLVM.Builder.OOP
             return tableType;
         }
 
+        private VTableType(in FullyQualifiedName name, LLVMTypeRef arrayType, [NotNull] ILLVMType funcPtrType, [NotNull] LLVMArrayDimension dimension)
+            : base(in name, arrayType, funcPtrType, dimension)
+        {
+        }
+
+        [NotNull]
+        public ILLVMType FuncPtrType { get; private set; }
+
+        [NotNull, ItemCanBeNull]
+        public AbstractFunction[] VirtualFunctions { get; private set; }
+
         public int Count => VirtualFunctions.Length;
 
         public int GetIndex([NotNull] AbstractFunction function) => Array.IndexOf(VirtualFunctions, function);

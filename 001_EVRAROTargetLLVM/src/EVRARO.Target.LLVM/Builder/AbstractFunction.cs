@@ -5,6 +5,7 @@ using EVRARO.Target.Builder.Itf.DebugInfo;
 using JetBrains.Annotations;
 using LLVMSharp.Interop;
 using EVRARO.Target.LLVM.Extensions;
+using Attribute = EVRARO.Target.Builder.Itf.Attribute;
 
 namespace EVRARO.Target.LLVM.Builder
 {
@@ -31,6 +32,7 @@ namespace EVRARO.Target.LLVM.Builder
         [NotNull]
         public DebugLocation DebugLocation { get; set; } = DebugLocation.None;
         public LLVMValueRef Ref { get; private set; }
+        protected bool IsFinished { get; set; }
 
         private AttributeContainer attributes;
 

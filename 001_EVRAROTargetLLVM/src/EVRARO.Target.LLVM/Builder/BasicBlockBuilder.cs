@@ -27,6 +27,9 @@ namespace EVRARO.Target.LLVM.Builder
 		[NotNull]
 		private ILLVMTypeSystem TypeSystem { get; }
 
+		[NotNull]
+		private Function Function { get; }
+
 		private IBasicBlock CachedBasicBlock { get; set; }
 		private LLVMBuilderRef Builder { get; }
 
@@ -301,7 +304,7 @@ namespace EVRARO.Target.LLVM.Builder
 					{
 						case ParameterPassing.None:
 						{
-							if (param.Direction == ParameterDirection.Out)
+							if (param.Direction == ParameterDirection.Output)
 							{
 								var implDeref = HandleImplicitDeref(value);
 								yield return implDeref;

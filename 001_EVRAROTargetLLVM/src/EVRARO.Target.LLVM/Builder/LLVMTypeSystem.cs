@@ -44,6 +44,12 @@ namespace EVRARO.Target.LLVM.Builder {
         };
         
         private LLVMModuleRef Module { get; }
+
+        public LLVMInterfaceTableEntry InterfaceTableEntryType { get; }
+
+        public LLVMArrayBounds ArrayBoundsType { get; }
+
+        public LLVMArrayWithBoundsStat ArrayWithBoundsStaticType { get; }
         
         private IDictionary<FullyQualifiedName, ILLVMType> DeclaredTypes { get; } = new Dictionary<FullyQualifiedName, ILLVMType>();
          

@@ -8,7 +8,7 @@ namespace EVRARO.Target.LLVM.Builder
     {
         protected LLVMSharp.Interop.LLVMValueRef @ref;
 
-        protected LLVMValue(LLVMSharp.Interop.LLVMValueRef @ref, [CanBeNull] ILLVMType type, bool doImplicitDeref, bool useReferenceSemantic)
+        protected LLVMValue(LLVMSharp.Interop.LLVMValueRef @ref, [CanBeNull] ILLVMType type, bool doImplicitDeref = false, bool useReferenceSemantic = false)
         {
             this.@ref = @ref;
             Type = type;

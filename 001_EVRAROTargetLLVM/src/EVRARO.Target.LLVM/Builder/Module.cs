@@ -17,6 +17,8 @@ using Version = SemanticVersioning.Version;
 
 namespace EVRARO.Target.LLVM.Builder
 {
+    using LLVM = LLVMSharp.Interop.LLVM;
+
     internal sealed class Module : IModule, IFinishable, IDisposable
     {
         [NotNull]
@@ -202,6 +204,10 @@ namespace EVRARO.Target.LLVM.Builder
             return functionPrototype;
         }
 
+        [NotNull]
+        public FunctionPrototype AddExternFunctionNonMangling([NotNull] string name, Parameter returnParameter, params Parameter[] parameters)
+            => AddExternFunctionNonMangling(name, returnParameter, (IReadOnlyList<Parameter>)parameters);
+
         public IFunction AddPrototypeFunction(FullyQualifiedName name, Parameter returnParameter = null, IReadOnlyList<Parameter> parameters = null,
             AttributeContainer attributes = new AttributeContainer())
             => (FunctionPrototype)AddExternFunction(name, returnParameter, parameters);
@@ -275,11 +281,11 @@ namespace EVRARO.Target.LLVM.Builder
             AllocaValue globalAlloca;
             if (type.Ref().IntWidth == 1)
             {
-                globalAlloca = new AllocaValue(globalVar, type.AsLLVMType(), true, (int)bitOffset, isVarPtr: true);
+                globalAlloca = new AllocaValue(globalVar, type.AsLLVMType(), true, (int)bitOffset, doImplicitDeref: true);
             }
             else
             {
-                globalAlloca = new AllocaValue(globalVar, type.AsLLVMType(), true, isVarPtr: true);
+                globalAlloca = new AllocaValue(globalVar, type.AsLLVMType(), true, doImplicitDeref: true);
             }
             GlobalVariables[name] = globalAlloca;
             return globalAlloca;
@@ -326,6 +332,24 @@ namespace EVRARO.Target.LLVM.Builder
             {
                 if (mallocPointer != IntPtr.Zero)
                     Marshal.FreeHGlobal(mallocPointer);
+            }
+        }
+
+        private void LinkModule([NotNull] string moduleName, [NotNull] Stream stream, StreamType streamType)
+        {
+            byte[] irBytes;
+            using (var memoryStream = new MemoryStream())
+            {
+                stream.CopyTo(memoryStream);
+                irBytes = memoryStream.ToArray();
+            }
+
+            LLVMContextRef context = Ref.Context;
+            LLVMModuleRef module = Parse(moduleName, irBytes,
+                streamType == StreamType.Bitcode ? (ParseFunc) context.TryParseBitcode : context.TryParseIR);
+            if (!Ref.Link(module))
+            {
+                throw new BuilderException($"Linking module '{moduleName}' failed.");
             }
         }
 

@@ -94,6 +94,11 @@ namespace EVRARO.Target.LLVM.Builder
 			throw new NotSupportedException("Cannot SetValueInitializer in function prototype.");
 		}
 
+		public IValue GetValue(string name)
+		{
+			throw new NotSupportedException("Cannot GetValue in function prototype.");
+		}
+
 		public void Finish()
 		{
 			if (IsFinished)

@@ -33,6 +33,15 @@ namespace EVRARO.Target.LLVM.Builder
 			return llvmArrayBounds;
 		}
 
+		[NotNull]
+		public static LLVMStructField Lower { get; private set; }
+
+		[NotNull]
+		public static LLVMStructField Upper { get; private set; }
+
+		[NotNull]
+		public static LLVMStructField CountNextDims { get; private set; }
+
 		private LLVMArrayBounds(in FullyQualifiedName name, LLVMTypeRef @struct) : base(in name, @struct)
 		{
 		}

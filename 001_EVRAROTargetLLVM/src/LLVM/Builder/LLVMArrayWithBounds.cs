@@ -26,6 +26,12 @@ namespace EVRARO.Target.LLVM.Builder
 		}
 
 		[NotNull]
+		public LLVMArrayWithBoundsStat StaticType { get; }
+
+		[NotNull]
+		public ILLVMType ElementType { get; }
+
+		[NotNull]
 		public LLVMStructField ArrayPtr => StaticType.ArrayPtr;
 
 		[NotNull]

@@ -35,5 +35,22 @@ namespace EVRARO.Target.LLVM.Builder
 
 			return llvmArrayWithBounds;
 		}
+
+		private LLVMArrayWithBoundsStat(in FullyQualifiedName name, [NotNull] LLVMStructField arrayPtr, [NotNull] LLVMStructField numBounds,
+			[NotNull] LLVMStructField boundsPtr, LLVMTypeRef @struct) : base(in name, @struct)
+		{
+			ArrayPtr = arrayPtr;
+			NumBounds = numBounds;
+			BoundsPtr = boundsPtr;
+		}
+
+		[NotNull]
+		public LLVMStructField ArrayPtr { get; }
+
+		[NotNull]
+		public LLVMStructField NumBounds { get; }
+
+		[NotNull]
+		public LLVMStructField BoundsPtr { get; }
 	}
 }

@@ -2,6 +2,7 @@ using EVRARO.Target.Builder.Itf;
 using EVRARO.Target.LLVM.Builder.OOP;
 using JetBrains.Annotations;
 using LLVMSharp.Interop;
+using Attribute = EVRARO.Target.Builder.Itf.Attribute;
 
 namespace EVRARO.Target.LLVM.Builder;
 

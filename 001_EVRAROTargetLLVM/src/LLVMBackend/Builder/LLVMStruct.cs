@@ -57,6 +57,9 @@ internal partial class LLVMStruct : ILLVMType
 	[CanBeNull]
 	public virtual IVTableHolder? VTableHolder => ClassDescriptor;
 
+	[CanBeNull]
+	public LLVMClassDescriptor? ClassDescriptor { get; set; }
+
 	public LLVMValueRef ClassDescriptorInstance { get; set; }
 
 	[CanBeNull]

@@ -53,7 +53,7 @@ namespace EVRARO.IoAbstraction.File
             }
 
             var ms = new WrappedMemoryStream();
-            Name2Stream.Add(name, ms);
+            Name2Stream[name] = ms;
             return ms;
         }
 

@@ -16,6 +16,8 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
     {
         [NotNull]
         private DebugContext DebugContext { get; }
+        [NotNull]
+        private Function Function { get; }
         private LLVMMetadataRef ParentScope { get; }
         [NotNull]
         private DebugLocation DebugLocation { get; }

@@ -7,7 +7,7 @@ namespace EVRARO.Target.LLVM.Builder
 {
     internal struct CallParameter
     {
-        public CallParameter([NotNull] Parameter parameter, uint position0Based, [NotNull] ILLVMType passingType, [CanBeNull] IValue stackValue)
+        public CallParameter([NotNull] Parameter parameter, uint position0Based, [NotNull] ILLVMType passingType, [CanBeNull] IValue stackValue = null)
         {
             Parameter = parameter;
             Position0Based = position0Based;

@@ -43,6 +43,13 @@ namespace EVRARO.Target.LLVM.Builder.OOP
             return llvmClassDescriptor;
         }
 
+        private LLVMClassDescriptor(in FullyQualifiedName name, LLVMTypeRef @struct, [NotNull] VTableType vTable) : base(in name, @struct)
+        {
+            VTable = vTable;
+        }
+
+        public VTableType VTable { get; }
+
         public ILLVMType Type => this;
 
         public LLVMStructField BaseClassDescriptorMember => GetMember("$base_cd");

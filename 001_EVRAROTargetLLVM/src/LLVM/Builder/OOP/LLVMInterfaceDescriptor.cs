@@ -15,6 +15,21 @@ namespace EVRARO.Target.LLVM.Builder.OOP
             return new LLVMInterfaceDescriptor(in name, typeId, structType);
         }
 
+        private LLVMInterfaceDescriptor(in FullyQualifiedName name, long typeId, LLVMTypeRef @struct) : base(in name, @struct)
+        {
+            TypeId = typeId;
+        }
+
+        public long TypeId { get; }
+
+        [NotNull, ItemNotNull]
+        public IReadOnlyList<LLVMInterfaceDescriptor> BaseInterfaces { get; set; } = new LLVMInterfaceDescriptor[0];
+
+        public VTableType VTable { get; private set; }
+
+        [NotNull, ItemNotNull]
+        public IReadOnlyList<LLVMInterfaceDescriptor> MultiInheritanceLattice { get; private set; } = new LLVMInterfaceDescriptor[0];
+
         public void SetBody([NotNull] ILLVMTypeSystem typeSystem,
             [NotNull] VTableType vTable,
             [NotNull, ItemNotNull] IReadOnlyList<LLVMInterfaceDescriptor> inheritanceLattice)

@@ -1,11 +1,14 @@
 using System;
 using EVRARO.Target.Builder.Itf;
 using EVRARO.Target.Builder.Itf.DebugInfo;
+using EVRARO.Target.LLVM.Extensions;
 using JetBrains.Annotations;
 using LLVMSharp.Interop;
 
 namespace EVRARO.Target.LLVM.Builder.DebugInfo
 {
+    using LLVM = LLVMSharp.Interop.LLVM;
+
     internal partial class ClassDIBuilder : CompositeTypeDIBuilder, IClassDIBuilder, IStructDIBuilder
     {
         [NotNull]
@@ -34,6 +37,16 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
             }
 
             return new FunctionDIBuilder(DebugContext, (Function)method, ReplaceableType, location);
+        }
+
+        protected override unsafe LLVMMetadataRef CreateTypeDI(LLVMMetadataRef thisScope, MarshaledString name, LLVMOpaqueMetadata*[] members, ulong sizeInBits, uint maxAlignment)
+        {
+            fixed (LLVMOpaqueMetadata** elements = members)
+            {
+                return LLVM.DIBuilderCreateClassType(DebugContext.DIBuilder, ParentScope, name.Value, name.Length,
+                    DebugLocation.GetFile(DebugContext.DIBuilder), (uint) DebugLocation.StartLine, sizeInBits, maxAlignment, 0,
+                    LLVMDIFlags.LLVMDIFlagZero, Struct.BaseType?.TypeDebugInfo ?? default, elements, (uint) members.Length, null, null, null, UIntPtr.Zero);
+            }
         }
     }
 }

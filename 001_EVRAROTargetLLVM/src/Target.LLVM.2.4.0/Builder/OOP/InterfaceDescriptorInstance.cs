@@ -18,6 +18,18 @@ namespace EVRARO.Target.LLVM.Builder.OOP
         public LLVMStruct ImplementingType { get; }
 
         /// <summary>
+        /// The implemented interface
+        /// </summary>
+        [NotNull]
+        public LLVMInterfaceDescriptor Descriptor { get; }
+
+        /// <summary>
+        /// The vTable of the implementing type for the interface
+        /// </summary>
+        [NotNull]
+        public VTableType VTable { get; }
+
+        /// <summary>
         /// The LLVM ref
         /// </summary>
         public LLVMValueRef Instance { get; set; }

@@ -14,6 +14,11 @@ namespace EVRARO.Target.LLVM.Builder.OOP
         [NotNull]
         private ILLVMTypeSystem TypeSystem { get; }
 
+        [NotNull, ItemNotNull]
+        private List<LLVMInterfaceDescriptor> BaseInterfaces { get; }
+        [NotNull]
+        private LLVMInterfaceDescriptor InterfaceDescriptorDecl { get; }
+
         private bool Finished { get; set; }
         private int FunctionCount { get; set; }
 

@@ -8,6 +8,9 @@ namespace EVRARO.Target.LLVM.Builder.OOP
     /// <inheritdoc />
     internal partial class VTableResolver : IVirtualFunctionResolver
     {
+        [NotNull]
+        private VTableType VTable { get; }
+
         /// <inheritdoc />
         public VTableResolver([NotNull] VTableType vTable)
         {

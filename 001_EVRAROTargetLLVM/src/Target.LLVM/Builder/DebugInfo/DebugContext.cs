@@ -8,6 +8,8 @@ using LLVMSharp.Interop;
 
 namespace EVRARO.Target.LLVM.Builder.DebugInfo
 {
+   using LLVM = LLVMSharp.Interop.LLVM;
+
    internal class DebugContext
    {
       private DebugContext([NotNull] ILLVMTypeSystem typeSystem)

@@ -6,6 +6,8 @@ using LLVMSharp.Interop;
 
 namespace EVRARO.Target.LLVM.Builder.DebugInfo
 {
+   using LLVM = LLVMSharp.Interop.LLVM;
+
    internal static class DebugLocationExtensions
    {
       public static unsafe LLVMMetadataRef GetFile([NotNull] this DebugLocation location, LLVMDIBuilderRef diBuilder)

@@ -7,6 +7,8 @@ using LLVMSharp.Interop;
 
 namespace EVRARO.Target.LLVM.Builder.DebugInfo
 {
+   using LLVM = LLVMSharp.Interop.LLVM;
+
    internal class DebugScope : IDebugScope
    {
       public DebugScope([NotNull] Module module, [NotNull] DebugContext debugContext, LLVMMetadataRef llvmScopeRef)
@@ -162,7 +164,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
             uint alignment = ((uint)LLVM.ABISizeOfType(this.DebugContext.TargetData, int8PointerType)) * 8;
 
             typedefDebugInfo = ScalarDIBuilder.CreatePointerTypeDI(this.DebugContext, llvmPointer);
-            typedefDebugInfo = ScalarDIBuilder.BuildTypedef(typedefDebugInfo, typeName, this.DebugContext, this.Ref, file: null, alignment);
+            typedefDebugInfo = ScalarDIBuilder.BuildTypedef(typedefDebugInfo, typeName, this.DebugContext, this.Ref, location: null, alignment);
          }
          else {
             uint alignment = LLVM.ABIAlignmentOfType(this.DebugContext.TargetData, type.Ref) * 8;
@@ -173,7 +175,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
                   typeName = "wchar_t";
                }
             }
-            typedefDebugInfo = ScalarDIBuilder.BuildTypedef(typedefDebugInfo, typeName, this.DebugContext, this.Ref, file: null, alignment);
+            typedefDebugInfo = ScalarDIBuilder.BuildTypedef(typedefDebugInfo, typeName, this.DebugContext, this.Ref, location: null, alignment);
          }
 
          type.TypeDebugInfo = typedefDebugInfo;

@@ -8,6 +8,8 @@ using LLVMSharp.Interop;
 
 namespace EVRARO.Target.LLVM.Builder.DebugInfo
 {
+   using LLVM = LLVMSharp.Interop.LLVM;
+
    internal class EnumDIBuilder : IEnumDIBuilder
    {
       public EnumDIBuilder([NotNull] ILLVMType enumType, [NotNull] DebugContext debugContext, LLVMMetadataRef parentScope, [NotNull] DebugLocation debugLocation)

@@ -22,6 +22,12 @@ namespace EVRARO.Target.LLVM.Builder
         [NotNull]
         private ILLVMType WStringType { get; }
 
+        [NotNull]
+        private IDictionary<string, Func<FunctionPrototype>> AllIntrinsics { get; }
+
+        [NotNull]
+        private IDictionary<string, FunctionPrototype> DeclaredIntrinsics { get; }
+
         public Intrinsics([NotNull] Module module)
         {
             DeclaredIntrinsics = new Dictionary<string, FunctionPrototype>();
@@ -267,8 +273,8 @@ namespace EVRARO.Target.LLVM.Builder
                 ILLVMType assignmentType = isString ? StringType : WStringType;
                 return Module.AddExternFunctionNonMangling(name,
                     null,
-                    new Parameter(assignmentType, "dest", ParameterDirection.Input, ParameterPassing.ByRef),
-                    new Parameter(assignmentType, "src", ParameterDirection.Input, ParameterPassing.ByRef)
+                    new Parameter(assignmentType, "dest", ParameterDirection.Input, ParameterPassing.ByReference),
+                    new Parameter(assignmentType, "src", ParameterDirection.Input, ParameterPassing.ByReference)
                 );
             });
         }
@@ -281,8 +287,8 @@ namespace EVRARO.Target.LLVM.Builder
                 ILLVMType stringType = isString ? StringType : WStringType;
                 return Module.AddExternFunctionNonMangling(name,
                     new Parameter(TypeSystem.Int32, "ret", ParameterDirection.Output),
-                    new Parameter(stringType, "op1", ParameterDirection.Input, ParameterPassing.ByRef),
-                    new Parameter(stringType, "op2", ParameterDirection.Input, ParameterPassing.ByRef)
+                    new Parameter(stringType, "op1", ParameterDirection.Input, ParameterPassing.ByReference),
+                    new Parameter(stringType, "op2", ParameterDirection.Input, ParameterPassing.ByReference)
                 );
             });
         }
@@ -335,8 +341,8 @@ namespace EVRARO.Target.LLVM.Builder
             
             return GetOrDeclare(name, () => Module.AddExternFunctionNonMangling(name,
                 null,
-                new Parameter(TypeSystem.Int8, "symbolName", ParameterDirection.Input, ParameterPassing.ByRef),
-                new Parameter(type, "value", ParameterDirection.Input, ParameterPassing.ByVal)));
+                new Parameter(TypeSystem.Int8, "symbolName", ParameterDirection.Input, ParameterPassing.ByReference),
+                new Parameter(type, "value", ParameterDirection.Input, ParameterPassing.ByValue)));
         }
         
         private FunctionPrototype GetOrDeclareIoAccessGet([NotNull] ILLVMType type)
@@ -345,7 +351,7 @@ namespace EVRARO.Target.LLVM.Builder
             
             return GetOrDeclare(name, () => Module.AddExternFunctionNonMangling(name,
                 new Parameter(type, "ret", ParameterDirection.Input),
-                new Parameter(TypeSystem.Int8, "symbolName", ParameterDirection.Input, ParameterPassing.ByRef)));
+                new Parameter(TypeSystem.Int8, "symbolName", ParameterDirection.Input, ParameterPassing.ByReference)));
         }
 
         [NotNull]
@@ -445,7 +451,7 @@ namespace EVRARO.Target.LLVM.Builder
 
                 return Module.AddExternFunctionNonMangling(name,
                     new Parameter(returnType, "ret", ParameterDirection.Output),
-                    new Parameter(arrayWithBoundsStatType, "arrayPointer", ParameterDirection.Input, ParameterPassing.ByRef),
+                    new Parameter(arrayWithBoundsStatType, "arrayPointer", ParameterDirection.Input, ParameterPassing.ByReference),
                     new Parameter(TypeSystem.UInt32, "dimension"));
             });
         }
@@ -457,8 +463,8 @@ namespace EVRARO.Target.LLVM.Builder
                 LLVMArrayWithBoundsStat stackArrayWithBoundsType = TypeSystem.ArrayWithBoundsStaticType;
                 return Module.AddExternFunctionNonMangling("ax_cmp_ArrayWithBounds",
                     new Parameter(TypeSystem.Bool, "ret", ParameterDirection.Output),
-                    new Parameter(stackArrayWithBoundsType, "lhs", ParameterDirection.Input, ParameterPassing.ByRef),
-                    new Parameter(stackArrayWithBoundsType, "rhs", ParameterDirection.Input, ParameterPassing.ByRef));
+                    new Parameter(stackArrayWithBoundsType, "lhs", ParameterDirection.Input, ParameterPassing.ByReference),
+                    new Parameter(stackArrayWithBoundsType, "rhs", ParameterDirection.Input, ParameterPassing.ByReference));
             });
         }
         
