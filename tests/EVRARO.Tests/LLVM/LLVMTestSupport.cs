@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using EVRARO.Target.Builder.Itf;
 using EVRARO.Target.LLVM;
 using Xunit;
@@ -58,14 +59,30 @@ internal sealed class TestModule
         return (function, function.CreateBasicBlockBuilder());
     }
 
+    /// <summary>Assigns the result (if any) to the INT return value "ret", returns and adds the block to the function.</summary>
+    public void Return(IFunction function, IBasicBlockBuilder block, IValue result = null)
+    {
+        if (result != null)
+        {
+            block.CreateAssign(Types.Int32, function.GetValue("ret"), result);
+        }
+
+        block.CreateReturn();
+        function.AddBasicBlock(block.Build());
+    }
+
     public IValue Int(IFunction function, int value) => function.CreateImmediate(Types.Int32, BitConverter.GetBytes(value));
 
-    /// <summary>Runs the entry function of the IR with lli-14 and returns its exit code (the function's result).</summary>
+    /// <summary>
+    /// Runs the entry function of the IR with lli-14 and returns its exit code (the function's result).
+    /// On a machine that is not x86_64, the x86_64 triple and the CPU attributes of the runtime modules are taken out first.
+    /// </summary>
     public static int Run(string ir, string entryFunction)
     {
         if (RuntimeInformation.ProcessArchitecture != Architecture.X64)
         {
             ir = string.Join("\n", ir.Split('\n').Where(line => !line.StartsWith("target triple")));
+            ir = Regex.Replace(ir, "\"target-(cpu|features)\"=\"[^\"]*\"", "");
         }
 
         string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ll");

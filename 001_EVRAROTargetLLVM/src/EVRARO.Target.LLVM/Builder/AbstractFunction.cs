@@ -84,7 +84,7 @@ namespace EVRARO.Target.LLVM.Builder
             {
                 type = TypeSystem.CreatePointerType(str.ElementType);
             }
-            else if (parameter.Passing == ParameterPassing.ByReference || parameter.Direction == ParameterDirection.CopyInOut)
+            else if (parameter.Passing == ParameterPassing.ByReference || parameter.Direction == ParameterDirection.CopyInOut || parameter.Direction == ParameterDirection.Output)
             {
                 type = TypeSystem.CreatePointerType(type);
             }

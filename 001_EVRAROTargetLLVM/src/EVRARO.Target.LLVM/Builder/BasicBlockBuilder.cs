@@ -303,8 +303,9 @@ namespace EVRARO.Target.LLVM.Builder
 					switch (param.Passing)
 					{
 						case ParameterPassing.None:
+						case ParameterPassing.ByValue:
 						{
-							if (param.Direction == ParameterDirection.Output)
+							if (param.Direction == ParameterDirection.Output || param.Direction == ParameterDirection.CopyInOut)
 							{
 								var implDeref = HandleImplicitDeref(value);
 								yield return implDeref;
