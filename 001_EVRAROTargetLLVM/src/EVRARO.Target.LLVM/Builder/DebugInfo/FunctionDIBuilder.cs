@@ -131,7 +131,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
 
         public unsafe LLVMMetadataRef CreateSubroutineType(LLVMMetadataRef file)
         {
-            int cnt = ParameterDIs.Count + 1 + (This.HasValue ? 1 : 0);
+            int cnt = Function.Parameters.Count + 1; // the return type, then the parameters
             var dis = new LLVMOpaqueMetadata*[cnt];
             if (Function.ReturnParameter.HasValue)
             {
@@ -148,7 +148,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
                 SetTypeDebugInfo(cp.Type);
                 SetTypeDebugInfo(cp.PassingType);
                 LLVMMetadataRef di = cp.PassingType.TypeDebugInfo;
-                dis[cp.Position0Based] = di;
+                dis[cp.Position0Based + 1] = di;
             }
             
             foreach ((CallParameter cp, DebugLocation _) in ParameterDIs)
@@ -156,7 +156,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
                 SetTypeDebugInfo(cp.Type);
                 SetTypeDebugInfo(cp.PassingType);
                 LLVMMetadataRef di = cp.PassingType.TypeDebugInfo;
-                dis[cp.Position0Based] = di;
+                dis[cp.Position0Based + 1] = di;
             }
 
             fixed (LLVMOpaqueMetadata** dis_ = dis)
@@ -204,7 +204,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
             }
             
             LLVMMetadataRef diVar = LLVM.DIBuilderCreateParameterVariable(DebugContext.DIBuilder, Function.DebugInfo,
-                name.Value, name.Length, parameter.Position0Based, file, (uint) debugLocation.StartLine,
+                name.Value, name.Length, parameter.Position0Based + 1, file, (uint) debugLocation.StartLine,
                 parameterType, 0, flags);
 
             var sv = parameter.StackValue.Ref();
@@ -216,7 +216,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
             CallParameter parameter = This.Value;
             using MarshaledString name = new MarshaledString(parameter.Name);
             LLVMMetadataRef diVar = LLVM.DIBuilderCreateParameterVariable(DebugContext.DIBuilder, Function.DebugInfo,
-                name.Value, name.Length, parameter.Position0Based, null, 0,
+                name.Value, name.Length, parameter.Position0Based + 1, null, 0,
                 parameter.PassingType.TypeDebugInfo, 0, LLVMDIFlags.LLVMDIFlagArtificial | LLVMDIFlags.LLVMDIFlagObjectPointer);
 
             var sv = parameter.StackValue.Ref();
