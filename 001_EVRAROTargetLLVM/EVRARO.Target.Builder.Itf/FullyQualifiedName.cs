@@ -61,7 +61,22 @@ namespace EVRARO.Target.Builder.Itf
 
         public override bool Equals(object obj) => obj is FullyQualifiedName other && Equals(other);
 
-        public override int GetHashCode() => StringComparer.Ordinal.GetHashCode(ToString());
+        /// <summary>
+        /// The same in every process: the LLVM target takes an interface's hash as its type id in the output.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                var hash = (int)2166136261;
+                foreach (char c in ToString())
+                {
+                    hash = (hash ^ c) * 16777619;
+                }
+
+                return hash;
+            }
+        }
 
         [NotNull]
         public override string ToString() => fullName ?? string.Empty;

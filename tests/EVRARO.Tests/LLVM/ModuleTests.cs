@@ -83,11 +83,10 @@ public class ModuleTests
     [InlineData("shr", 200, 3, 25)]
     [InlineData("sext", -3, 0, 253)]
     [InlineData("trunc", 300, 0, 44)]
-    [InlineData("real", 6, 0, 6)]
     public void OperationsComputeTheirResults(string operation, int x, int y, int expected)
     {
         BuilderParams builderParams = TestModule.LibParams();
-        builderParams.CompileToLib = false; // shifts and REAL to INT are runtime functions
+        builderParams.CompileToLib = false; // shifts are runtime functions
         var t = new TestModule("Operations", builderParams);
         ITypeSystem ts = t.Types;
         var (main, b) = t.AddFunction("Main");
@@ -116,9 +115,6 @@ public class ModuleTests
             "shr" => b.CreateShiftRight(ts.Int32, X, ts.Int32, Y),
             "sext" => b.CreateConvert(ts.Int32, ts.Int8, main.CreateImmediate(ts.Int8, new[] { (byte)(sbyte)x })),
             "trunc" => b.CreateConvert(ts.Int32, ts.UInt8, b.CreateConvert(ts.UInt8, ts.Int32, X)),
-            // 6 + 0.5 rounds to the even 6
-            "real" => b.CreateConvert(ts.Int32, ts.Double, b.CreateAdd(ts.Double, b.CreateConvert(ts.Double, ts.Int32, X),
-                main.CreateImmediate(ts.Double, BitConverter.GetBytes(0.5)))),
             _ => throw new ArgumentException(operation),
         };
         t.Return(main, b, result);

@@ -954,9 +954,8 @@ namespace EVRARO.Target.LLVM.Builder
 					return thisPointer;
 				}
 
-				LLVMValueRef implDerefRef = HandleImplicitDeref(thisPointer);
 				uint? relativeIndexOfInheritanceMemberToLattice = fromInterfaceType.GetRelativeIndexOfInheritanceLatticeMember(toInterfaceType);
-				var inst = Builder.BuildLoad(implDerefRef);
+				var inst = LoadValue(thisPointer);
 
 				ILLVMType ptrPtrToLatticeInterfaceType = TypeSystem.CreatePointerType(TypeSystem.CreatePointerType(fromInterfaceType));
 				LLVMValueRef descrsArrayPtrPtr = Builder.BuildPointerCast(inst, ptrPtrToLatticeInterfaceType.Ref());
