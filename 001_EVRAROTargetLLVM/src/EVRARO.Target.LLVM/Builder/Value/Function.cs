@@ -17,8 +17,6 @@ namespace EVRARO.Target.LLVM.Builder.Value
     {
         [NotNull]
         private Intrinsics Intrinsics { get; }
-        [NotNull]
-        private Module Module { get; }
         [CanBeNull]
         private DebugContext DebugContext { get; }
         private LLVMBuilderRef EntryBuilder { get; }
@@ -42,7 +40,6 @@ namespace EVRARO.Target.LLVM.Builder.Value
             : base(in name, mangledName, typeSystem, module.Ref)
         {
             Intrinsics = intrinsics;
-            Module = module;
             DebugContext = debugContext;
 
             var passingTypes = DeclareFunction(returnParameter, parameters);
