@@ -96,7 +96,7 @@ internal sealed class TestModule
             })!;
             string error = process.StandardError.ReadToEnd();
             process.WaitForExit();
-            Assert.True(error.Length == 0 || process.ExitCode != 0 || !error.Contains("error"), error);
+            Assert.True(error.Length == 0, error);
             return process.ExitCode;
         }
         finally
