@@ -73,12 +73,7 @@ public class ClassTests
     }
 
     /// <summary>Interface calls need the runtime (the forwarding functions compare with null through dyn_cast).</summary>
-    private static TestModule Program(string name)
-    {
-        BuilderParams p = TestModule.LibParams();
-        p.CompileToLib = false;
-        return new TestModule(name, p);
-    }
+    private static TestModule Program(string name) => new(name, TestModule.ExeParams());
 
     private static IValue Call(IBasicBlockBuilder b, Interface itf, int slot, IValue reference) =>
         b.CreateVirtualCall(itf.Methods[slot], new[] { new Argument("this", reference) });
@@ -87,16 +82,8 @@ public class ClassTests
     private static int Digits(params int[] values) => values.Aggregate((number, v) => number * 4 + v);
 
     /// <summary>Main returns the values of <paramref name="body"/> as the digits of a number in base 4.</summary>
-    private static int RunMain(TestModule t, Func<IFunction, IBasicBlockBuilder, IValue[]> body)
-    {
-        var (main, b) = t.AddFunction("Main");
-        IValue result = body(main, b).Aggregate((sum, v) => b.CreateAdd(t.Types.Int32, b.CreateMul(t.Types.Int32, sum, t.Int(main, 4)), v));
-        b.CreateAssign(t.Types.Int32, main.GetValue("ret"), result);
-        b.CreateReturn();
-        main.AddBasicBlock(b.Build());
-        main.Finish();
-        return TestModule.Run(t.Finish(), "Main");
-    }
+    private static int RunMain(TestModule t, Func<IFunction, IBasicBlockBuilder, IValue[]> body) =>
+        t.RunMain((main, b) => body(main, b).Aggregate((sum, v) => b.CreateAdd(t.Types.Int32, b.CreateMul(t.Types.Int32, sum, t.Int(main, 4)), v)));
 
     [Fact]
     public void VirtualCallReachesTheOverrideOfTheInstancesClass()

@@ -45,6 +45,14 @@ internal sealed class TestModule
         OutputFormat = OutputFormat.Text | OutputFormat.Binary,
     };
 
+    /// <summary>Like <see cref="LibParams"/>, but <c>Finish</c> links the runtime modules.</summary>
+    public static BuilderParams ExeParams()
+    {
+        BuilderParams builderParams = LibParams();
+        builderParams.CompileToLib = false;
+        return builderParams;
+    }
+
     /// <summary>Finishes the module and returns the emitted IR.</summary>
     public string Finish()
     {
@@ -69,6 +77,15 @@ internal sealed class TestModule
 
         block.CreateReturn();
         function.AddBasicBlock(block.Build());
+    }
+
+    /// <summary>Builds "Main", which returns what <paramref name="body"/> computes, finishes the module and runs it.</summary>
+    public int RunMain(Func<IFunction, IBasicBlockBuilder, IValue> body)
+    {
+        var (main, block) = AddFunction("Main");
+        Return(main, block, body(main, block));
+        main.Finish();
+        return Run(Finish(), "Main");
     }
 
     public IValue Int(IFunction function, int value) => function.CreateImmediate(Types.Int32, BitConverter.GetBytes(value));

@@ -85,9 +85,7 @@ public class ModuleTests
     [InlineData("trunc", 300, 0, 44)]
     public void OperationsComputeTheirResults(string operation, int x, int y, int expected)
     {
-        BuilderParams builderParams = TestModule.LibParams();
-        builderParams.CompileToLib = false; // shifts are runtime functions
-        var t = new TestModule("Operations", builderParams);
+        var t = new TestModule("Operations", TestModule.ExeParams()); // shifts are runtime functions
         ITypeSystem ts = t.Types;
         var (main, b) = t.AddFunction("Main");
         IValue X = t.Int(main, x), Y = t.Int(main, y);

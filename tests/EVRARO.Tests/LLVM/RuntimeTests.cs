@@ -10,22 +10,10 @@ public class RuntimeTests
 {
     private static BuilderParams ExeParams(IEnumerable<ILibrary> libraries = null, params string[] staticLinkIr)
     {
-        BuilderParams p = TestModule.LibParams();
-        p.CompileToLib = false;
+        BuilderParams p = TestModule.ExeParams();
         p.Libraries = libraries ?? Enumerable.Empty<ILibrary>();
         p.StaticLinkIr = staticLinkIr;
         return p;
-    }
-
-    /// <summary>Main returns what <paramref name="body"/> computes; the module is finished and run.</summary>
-    private static int RunMain(TestModule t, Func<IFunction, IBasicBlockBuilder, IValue> body)
-    {
-        var (main, b) = t.AddFunction("Main");
-        b.CreateAssign(t.Types.Int32, main.GetValue("ret"), body(main, b));
-        b.CreateReturn();
-        main.AddBasicBlock(b.Build());
-        main.Finish();
-        return TestModule.Run(t.Finish(), "Main");
     }
 
     [Theory]
@@ -39,7 +27,7 @@ public class RuntimeTests
     public void DivisionModAndShiftsNeverTrap(string op, int lhs, int rhs, int expected)
     {
         var t = new TestModule("Math", ExeParams());
-        int result = RunMain(t, (f, b) =>
+        int result = t.RunMain((f, b) =>
         {
             IType i = t.Types.Int32;
             IValue l = t.Int(f, lhs), r = t.Int(f, rhs);
@@ -61,7 +49,7 @@ public class RuntimeTests
     public void RealToIntRoundsHalfToEven(double value, int expected)
     {
         var t = new TestModule("Round", ExeParams());
-        int result = RunMain(t, (f, b) =>
+        int result = t.RunMain((f, b) =>
             b.CreateConvert(t.Types.Int32, t.Types.Double, f.CreateImmediate(t.Types.Double, BitConverter.GetBytes(value))));
         Assert.Equal(expected & 0xFF, result);
     }
@@ -70,7 +58,7 @@ public class RuntimeTests
     public void StringIsCutComparedAndAccessedByPosition()
     {
         var t = new TestModule("Strings", ExeParams());
-        int result = RunMain(t, (f, b) =>
+        int result = t.RunMain((f, b) =>
         {
             IType s3 = t.Types.CreateStringType("S3", t.Types.Char, 3), s10 = t.Types.CreateStringType("S10", t.Types.Char, 10);
             IValue dest = f.CreateNamedValue("dest", s3), src = f.CreateNamedValue("src", s10,
@@ -109,7 +97,7 @@ public class RuntimeTests
         bounds.AddBasicBlock(b.Build());
         bounds.Finish();
 
-        int result = RunMain(t, (f, mb) =>
+        int result = t.RunMain((f, mb) =>
         {
             IValue view = mb.CreateConvert(unbound, fixedArray, f.CreateNamedValue("a", fixedArray));
             return mb.CreateCall(bounds, new[] { new Argument("arr", view) })!;
@@ -133,7 +121,7 @@ public class RuntimeTests
         }
         IType a = Class("A", null), b = Class("B", a);
         IType refA = t.Types.CreatePointerType("RefA", a), refB = t.Types.CreatePointerType("RefB", b);
-        int result = RunMain(t, (f, mb) =>
+        int result = t.RunMain((f, mb) =>
         {
             // a REF_TO A that points to an instance of the given class, cast to REF_TO B: 1 when not NULL
             IValue IsB(IType instanceType, string name)
@@ -185,7 +173,7 @@ public class RuntimeTests
     {
         var t = new TestModule("Program", builderParams);
         IFunction external = t.Module.AddExternFunction(callee, new Parameter(t.Types.Int32, "ret", ParameterDirection.Output));
-        return RunMain(t, (f, b) => b.CreateCall(external, Array.Empty<Argument>())!);
+        return t.RunMain((f, b) => b.CreateCall(external, Array.Empty<Argument>())!);
     }
 
     [Fact]

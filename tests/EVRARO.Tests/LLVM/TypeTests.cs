@@ -19,8 +19,8 @@ public class TypeTests
         var (main, b) = t.AddFunction("Main");
         IValue y = b.CreateMemberAccess(point, p, "y");
         b.CreateAssign(t.Types.Int32, y, b.CreateAdd(t.Types.Int32, y, t.Int(main, 2)));
-        b.CreateAssign(t.Types.Int32, main.GetValue("ret"), b.CreateAdd(t.Types.Int32, b.CreateMemberAccess(point, p, "x"), y));
-        Finish(b, main);
+        t.Return(main, b, b.CreateAdd(t.Types.Int32, b.CreateMemberAccess(point, p, "x"), y));
+        main.Finish();
 
         Assert.Equal(42, TestModule.Run(t.Finish(), "Main"));
     }
@@ -37,7 +37,8 @@ public class TypeTests
         var (main, b) = t.AddFunction("Main");
         IValue v = main.CreateNamedValue("v", myInt, t.Types.CreateScalarInitializer(myInt, BitConverter.GetBytes(40)));
         b.CreateAssign(myInt, main.GetValue("ret"), b.CreateAdd(myInt, v, t.Int(main, 2)));
-        Finish(b, main);
+        t.Return(main, b);
+        main.Finish();
 
         Assert.Equal(42, TestModule.Run(t.Finish(), "Main"));
     }
@@ -68,8 +69,8 @@ public class TypeTests
             "B[2,0]" => b.CreateArrayAccess(bType, bVar, new[] { I(2), I(0) }),
             _ => b.CreateArrayAccess(unbound, b.CreateDereference(refType, rVar), new[] { I(1), I(1) }),
         };
-        b.CreateAssign(t.Types.Int32, main.GetValue("ret"), element);
-        Finish(b, main);
+        t.Return(main, b, element);
+        main.Finish();
 
         Assert.Equal(expected, TestModule.Run(t.Finish(), "Main"));
     }
@@ -85,8 +86,8 @@ public class TypeTests
         b.CreateAssign(intPtr, p, b.CreateAddressOf(intPtr, x));
         IValue target = b.CreateDereference(intPtr, p);
         b.CreateAssign(t.Types.Int32, target, b.CreateAdd(t.Types.Int32, target, t.Int(main, 2)));
-        b.CreateAssign(t.Types.Int32, main.GetValue("ret"), x);
-        Finish(b, main);
+        t.Return(main, b, x);
+        main.Finish();
 
         Assert.Equal(42, TestModule.Run(t.Finish(), "Main"));
     }
@@ -114,8 +115,8 @@ public class TypeTests
         t.Module.SetVariableInitializer("Later", Init(t, 10));
         IValue retained = t.Module.CreateRetentiveVariable("Retained", t.Types.Int32, Init(t, 2));
         var (main, b) = t.AddFunction("Main");
-        b.CreateAssign(t.Types.Int32, main.GetValue("ret"), b.CreateAdd(t.Types.Int32, b.CreateAdd(t.Types.Int32, g, later), retained));
-        Finish(b, main);
+        t.Return(main, b, b.CreateAdd(t.Types.Int32, b.CreateAdd(t.Types.Int32, g, later), retained));
+        main.Finish();
 
         Assert.Equal(42, TestModule.Run(t.Finish(), "Main"));
     }
@@ -137,7 +138,8 @@ public class TypeTests
         IValue local = main.CreateNamedValue("v", type);
         b.CreateAssign(type, local, io);
         b.CreateAssign(type, io, local);
-        Finish(b, main);
+        t.Return(main, b);
+        main.Finish();
 
         string ir = t.Finish();
         Assert.Contains("c\"Sensor\\00\"", ir);
@@ -156,9 +158,7 @@ public class TypeTests
     [InlineData("%MD4", 0x04)]
     public void AreaVariablesAreBigEndianAndBoolsSitAtTheirBit(string read, int expected)
     {
-        BuilderParams withAreas = TestModule.LibParams();
-        withAreas.CompileToLib = false;
-        var t = new TestModule("Areas", withAreas);
+        var t = new TestModule("Areas", TestModule.ExeParams());
         var ts = t.Types;
         IValue iw0 = t.Module.CreateGlobalVariable("IW0", ts.Byte16, GlobalMemoryArea.Input, new Offset(0, 0));
         IValue qx13 = t.Module.CreateGlobalVariable("QX1_3", ts.Bool, GlobalMemoryArea.Output, new Offset(1, 3));
@@ -176,18 +176,11 @@ public class TypeTests
         b.CreateAssign(ts.Bool, qx13, main.CreateImmediate(ts.Bool, new byte[] { 1 }));
         b.CreateAssign(ts.Byte32, md4, main.CreateImmediate(ts.Byte32, BitConverter.GetBytes(0x01020304)));
         var (type, value) = vars[read];
-        b.CreateAssign(ts.Int32, main.GetValue("ret"), b.CreateConvert(ts.Int32, type, value));
-        Finish(b, main);
+        t.Return(main, b, b.CreateConvert(ts.Int32, type, value));
+        main.Finish();
 
         Assert.Equal(expected, TestModule.Run(t.Finish(), "Main"));
     }
 
     private static IInitializer Init(TestModule t, int value) => t.Types.CreateScalarInitializer(t.Types.Int32, BitConverter.GetBytes(value));
-
-    private static void Finish(IBasicBlockBuilder block, IFunction function)
-    {
-        block.CreateReturn();
-        function.AddBasicBlock(block.Build());
-        function.Finish();
-    }
 }
