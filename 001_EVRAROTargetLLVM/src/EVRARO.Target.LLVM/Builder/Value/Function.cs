@@ -20,7 +20,6 @@ namespace EVRARO.Target.LLVM.Builder.Value
         [CanBeNull]
         private DebugContext DebugContext { get; }
         private LLVMBuilderRef EntryBuilder { get; }
-        private LLVMBasicBlockRef EntryBlock { get; }
         [NotNull]
         private IDictionary<ILabel, LLVMBasicBlockRef> Label2BasicBlock { get; } = new Dictionary<ILabel, LLVMBasicBlockRef>();
         [NotNull, ItemNotNull]
@@ -43,9 +42,8 @@ namespace EVRARO.Target.LLVM.Builder.Value
             DebugContext = debugContext;
 
             var passingTypes = DeclareFunction(returnParameter, parameters);
-            EntryBlock = Ref.AppendBasicBlock("entry");
             EntryBuilder = ModuleRef.Context.CreateBuilder();
-            EntryBuilder.PositionAtEnd(EntryBlock);
+            EntryBuilder.PositionAtEnd(Ref.AppendBasicBlock("entry"));
 
             if (returnParameter != null)
             {
@@ -64,8 +62,9 @@ namespace EVRARO.Target.LLVM.Builder.Value
                 // by reference and STRING parameters come as pointers: their slot holds the pointer
                 bool isPointer = !ReferenceEquals(passingType, parameter.Type);
                 ILLVMType type = parameter.Type.AsLLVMType();
-                LLVMValueRef slot = EntryBuilder.BuildAlloca(isPointer ? LLVMTypeRef.CreatePointer(type.Ref, 0) : passingType.Ref, parameter.Name);
-                EntryBuilder.BuildStore(isPointer ? EntryBuilder.BuildBitCast(incoming, LLVMTypeRef.CreatePointer(type.Ref, 0)) : incoming, slot);
+                LLVMTypeRef slotType = isPointer ? LLVMTypeRef.CreatePointer(type.Ref, 0) : type.Ref;
+                LLVMValueRef slot = EntryBuilder.BuildAlloca(slotType, parameter.Name);
+                EntryBuilder.BuildStore(EntryBuilder.BuildBitCast(incoming, slotType), slot);
 
                 var callParameter = new CallParameter(parameter, (uint)i, passingType, new AllocaValue(slot, type, doImplicitDeref: isPointer));
                 Parameters[parameter.Name] = callParameter;
