@@ -5,8 +5,8 @@
  * i32 count_next_dims}, one per dimension, the first dimension first.
  * Nothing here traps: the dimension is 1-based; a dimension outside 1 .. num_bounds (or a NULL
  * array) gives 0 for both bounds. ax_cmp_ArrayWithBounds is TRUE when both are NULL or the same,
- * or when both have the same number of dimensions and the same lower and upper bound in each;
- * FALSE when only one of them is NULL.
+ * or when both point at the same array data with the same number of dimensions and the same lower
+ * and upper bound in each; FALSE when only one of them is NULL.
  */
 typedef unsigned char u8;
 typedef int i32;
@@ -38,7 +38,7 @@ _Bool ax_cmp_ArrayWithBounds(ax_ArrayWithBound *lhs, ax_ArrayWithBound *rhs)
 {
     i32 i;
     if (lhs == rhs) return 1;
-    if (!lhs || !rhs || lhs->num_bounds != rhs->num_bounds) return 0;
+    if (!lhs || !rhs || lhs->array_ptr != rhs->array_ptr || lhs->num_bounds != rhs->num_bounds) return 0;
     if (lhs->bounds == rhs->bounds) return 1;
     if (!lhs->bounds || !rhs->bounds) return lhs->num_bounds <= 0;
     for (i = 0; i < lhs->num_bounds; i++)

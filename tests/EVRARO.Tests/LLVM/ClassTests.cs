@@ -15,8 +15,8 @@ public class ClassTests
     /// <summary>I and K with one method each, J : I, K with one more; class C implements J and so I and K.</summary>
     private sealed record Shapes(Interface I, Interface K, Interface J, Class C);
 
-    /// <summary>A class with one INT member; its descriptor is built before its members, as a front end does.</summary>
-    private static Class AddClass(TestModule t, string name, IType baseClass, int virtuals, params IType[] interfaces)
+    /// <summary>A class with one member (INT unless given); its descriptor is built before its members, as a front end does.</summary>
+    private static Class AddClass(TestModule t, string name, IType baseClass, int virtuals, IType[] interfaces = null, IType member = null)
     {
         IStructuredTypeBuilder sb = t.Types.CreateStructuredTypeBuilder(name);
         IClassDescriptorBuilder cd = sb.GetClassDescriptorBuilder().SetVirtualFunctionCount(virtuals);
@@ -25,9 +25,9 @@ public class ClassTests
             cd.SetBaseClass(baseClass);
         }
 
-        IImplementationResolver[] implementations = interfaces.Select(cd.AddInterface).ToArray();
+        IImplementationResolver[] implementations = (interfaces ?? Array.Empty<IType>()).Select(cd.AddInterface).ToArray();
         IVirtualFunctionResolver resolver = cd.Build();
-        IType type = sb.AddMember("x", t.Types.Int32).Build();
+        IType type = sb.AddMember("x", member ?? t.Types.Int32).Build();
         t.Types.AddType(type);
         return new Class(type, resolver, implementations);
     }
@@ -61,16 +61,25 @@ public class ClassTests
         return f;
     }
 
-    /// <summary>C implements J's slots (I's method, J's own) with 1 and 2, and K's slot with 3.</summary>
+    /// <summary>A class that implements J's slots (I's method, J's own) with 1 and 2, and K's slot with 3.</summary>
+    private static Class AddImplementation(TestModule t, string name, Interface j, Interface k, IType baseClass = null, IType member = null)
+    {
+        Class c = AddClass(t, name, baseClass, 0, new[] { j.Type }, member);
+        c.Implementations[0].BindImplementations(j.Type, new[] { (0, Method(t, name + ".G", c.Type, 1)), (1, Method(t, name + ".H", c.Type, 2)) });
+        c.Implementations[0].BindImplementations(k.Type, new[] { (0, Method(t, name + ".K", c.Type, 3)) });
+        return c;
+    }
+
+    /// <summary>C implements J and so I and K.</summary>
     private static Shapes AddShapes(TestModule t)
     {
         Interface i = AddInterface(t, "I"), k = AddInterface(t, "K");
         Interface j = AddInterface(t, "J", i, k);
-        Class c = AddClass(t, "C", null, 0, j.Type);
-        c.Implementations[0].BindImplementations(j.Type, new[] { (0, Method(t, "C.G", c.Type, 1)), (1, Method(t, "C.H", c.Type, 2)) });
-        c.Implementations[0].BindImplementations(k.Type, new[] { (0, Method(t, "C.K", c.Type, 3)) });
-        return new Shapes(i, k, j, c);
+        return new Shapes(i, k, j, AddImplementation(t, "C", j, k));
     }
+
+    /// <summary>L derives from C, implements J again as a front end does for inherited interfaces, and has a member of J's reference type.</summary>
+    private static Class AddLinked(TestModule t, Shapes shapes) => AddImplementation(t, "L", shapes.J, shapes.K, shapes.C.Type, shapes.J.Ref);
 
     /// <summary>Interface calls need the runtime (the forwarding functions compare with null through dyn_cast).</summary>
     private static TestModule Program(string name) => new(name, TestModule.ExeParams());
@@ -108,19 +117,23 @@ public class ClassTests
     public void CallThroughInterfaceReachesTheImplementingClass()
     {
         var t = Program("Interfaces");
-        var (i, k, j, c) = AddShapes(t);
+        Shapes shapes = AddShapes(t);
+        var (i, k, j, c) = shapes;
+        Class l = AddLinked(t, shapes);
 
         int result = RunMain(t, (main, b) =>
         {
             IValue instance = main.CreateNamedValue("c", c.Type, c.Type.DefaultInitializer);
+            IValue linked = main.CreateNamedValue("l", l.Type, l.Type.DefaultInitializer);
             return new[]
             {
                 Call(b, i, 0, b.CreateConvert(i.Ref, c.Type, instance)), // the single base shares J's descriptor
                 Call(b, j, 1, b.CreateConvert(j.Ref, c.Type, instance)),
                 Call(b, k, 0, b.CreateConvert(k.Ref, c.Type, instance)), // the second base has a descriptor of its own
+                Call(b, k, 0, b.CreateConvert(k.Ref, l.Type, linked)), // through C's descriptor, not L's member
             };
         });
-        Assert.Equal(Digits(1, 2, 3), result);
+        Assert.Equal(Digits(1, 2, 3, 3), result);
     }
 
     [Fact]
@@ -128,9 +141,6 @@ public class ClassTests
     {
         var t = Program("Conversions");
         var (i, k, j, c) = AddShapes(t);
-        IValue global = t.Module.CreateGlobalVariable("gc", c.Type);
-        IValue constant = t.Module.GetCompileTimeBuilder().CreateInstanceConvert(k.Ref, c.Type, global);
-        IValue gk = t.Module.CreateGlobalVariable("gk", k.Ref, t.Types.CreateReferenceInitializer(k.Ref, constant));
 
         int result = RunMain(t, (main, b) =>
         {
@@ -144,10 +154,28 @@ public class ClassTests
                 Call(b, i, 0, iVar),
                 Call(b, j, 1, b.CreateUnsafeConvert(j.Ref, i.Ref, iVar)),
                 Call(b, k, 0, b.CreateConvert(k.Ref, j.Ref, jVar)),
-                Call(b, k, 0, gk),
             };
         });
-        Assert.Equal(Digits(1, 2, 3, 3), result);
+        Assert.Equal(Digits(1, 2, 3), result);
+    }
+
+    [Fact]
+    public void CompileTimeConversionsTakeTheDescriptorSlots()
+    {
+        var t = Program("Constants");
+        Shapes shapes = AddShapes(t);
+        var (_, k, j, _) = shapes;
+        Class l = AddLinked(t, shapes);
+        ICompileTimeBuilder ct = t.Module.GetCompileTimeBuilder();
+        IValue Global(string name, IType type, IValue constant) => t.Module.CreateGlobalVariable(name, type, t.Types.CreateReferenceInitializer(type, constant));
+        IValue gl = t.Module.CreateGlobalVariable("gl", l.Type);
+        IValue toJ = ct.CreateInstanceConvert(j.Ref, l.Type, gl); // through C's descriptor, not L's member
+        IValue gj = Global("gj", j.Ref, toJ);
+        IValue gk = Global("gk", k.Ref, ct.CreateInstanceConvert(k.Ref, l.Type, gl));
+        IValue gjk = Global("gjk", k.Ref, ct.CreateInstanceConvert(k.Ref, j.Ref, toJ)); // J to its second base
+
+        int result = RunMain(t, (main, b) => new[] { Call(b, j, 1, gj), Call(b, k, 0, gk), Call(b, k, 0, gjk) });
+        Assert.Equal(Digits(2, 3, 3), result);
     }
 
     [Fact]
@@ -155,7 +183,7 @@ public class ClassTests
     {
         var t = new TestModule("Unrelated", TestModule.LibParams());
         Interface i = AddInterface(t, "I");
-        Class d = AddClass(t, "D", null, 0);
+        Class d = AddClass(t, "D", null, 0, member: i.Ref); // a member of the interface's type is no implementation
         IValue global = t.Module.CreateGlobalVariable("gd", d.Type);
         var (main, b) = t.AddFunction("Main");
         IValue instance = main.CreateNamedValue("d", d.Type, d.Type.DefaultInitializer);

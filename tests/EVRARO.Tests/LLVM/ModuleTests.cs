@@ -213,7 +213,9 @@ public class ModuleTests
         externC.Add(new Target.Builder.Itf.Attribute("llvm:externC", "abs"));
         IFunction abs = t.Module.AddExternFunction("Abs", ret, x, externC);
         t.Module.AddExternFunction("Helper", ret, x);
-        t.Module.AddPrototypeFunction("Proto");
+        var externLabs = new AttributeContainer();
+        externLabs.Add(new Target.Builder.Itf.Attribute("llvm:externC", "labs"));
+        t.Module.AddPrototypeFunction("Proto", ret, x, externLabs);
         var noValue = new AttributeContainer();
         noValue.Add(new Target.Builder.Itf.Attribute("llvm:externC", null));
         Assert.Throws<BuilderException>(() => t.Module.AddFunction("Broken", ret, x, noValue));
@@ -224,7 +226,7 @@ public class ModuleTests
         string ir = t.Finish();
 
         Assert.Contains("declare i32 @abs(i32", ir);
-        Assert.Contains("declare void @Proto()", ir);
+        Assert.Contains("declare i32 @labs(i32", ir);
         Assert.Contains($"declare i32 @\"{new FullyQualifiedName("Helper").MangleFunction(x)}\"(i32", ir);
         Assert.Equal(5, TestModule.Run(ir, "Main"));
     }

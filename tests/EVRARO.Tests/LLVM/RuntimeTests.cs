@@ -106,6 +106,24 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void ReferencesToUnboundArraysAreEqualForTheSameArrayOnly()
+    {
+        var t = new TestModule("ArrayRefs", ExeParams());
+        IType fixedArray = t.Types.CreateArrayTypeBuilder("Ints", t.Types.Int16).AddDimension(-2, 5).Build();
+        IType refFixed = t.Types.CreatePointerType("RefInts", fixedArray);
+        IType refUnbound = t.Types.CreatePointerType("RefAnyInts", t.Types.CreateUnboundArrayType("AnyInts", 1, t.Types.Int16));
+        int result = t.RunMain((f, b) =>
+        {
+            IValue a = f.CreateNamedValue("a", fixedArray), other = f.CreateNamedValue("other", fixedArray);
+            IValue Ref(IValue array) => b.CreateConvert(refUnbound, refFixed, b.CreateAddressOf(fixedArray, array));
+            IValue Flag(IValue condition, int weight) => b.CreateMul(t.Types.Int32, t.Int(f, weight), b.CreateConvert(t.Types.Int32, t.Types.Bool, condition));
+            // the same array: 2; another array with the same bounds: 0
+            return b.CreateAdd(t.Types.Int32, Flag(b.CreateCompareEqual(refUnbound, Ref(a), Ref(a)), 2), Flag(b.CreateCompareEqual(refUnbound, Ref(a), Ref(other)), 1));
+        });
+        Assert.Equal(2, result);
+    }
+
+    [Fact]
     public void DynamicCastFollowsTheBaseClassChain()
     {
         var t = new TestModule("Casts", ExeParams());

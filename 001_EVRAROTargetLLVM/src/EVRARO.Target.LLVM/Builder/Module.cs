@@ -210,7 +210,7 @@ namespace EVRARO.Target.LLVM.Builder
 
         public IFunction AddPrototypeFunction(FullyQualifiedName name, Parameter returnParameter = null, IReadOnlyList<Parameter> parameters = null,
             AttributeContainer attributes = new AttributeContainer())
-            => (FunctionPrototype)AddExternFunction(name, returnParameter, parameters);
+            => (FunctionPrototype)AddExternFunction(name, returnParameter, parameters, attributes);
 
         public IValue CreateGlobalVariable(FullyQualifiedName name, IType type, IInitializer initializer = null,
             AttributeContainer attributes = default)

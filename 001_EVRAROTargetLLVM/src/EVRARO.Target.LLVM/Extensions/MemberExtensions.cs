@@ -13,7 +13,7 @@ namespace EVRARO.Target.LLVM.Extensions
             for (int i = 0; i < members.Count; i++)
             {
                 var member = members[i];
-                var memberInterface = member.AsInterfaceDescriptor();
+                var memberInterface = member.Name.StartsWith("$iDesc") ? member.AsInterfaceDescriptor() : null;
                 if (memberInterface != null)
                 {
                     if (memberInterface == interfaceDescriptor || memberInterface.IsDerivedFrom(interfaceDescriptor))

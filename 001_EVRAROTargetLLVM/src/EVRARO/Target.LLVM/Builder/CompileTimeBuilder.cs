@@ -40,13 +40,24 @@ namespace EVRARO.Target.LLVM.Builder
         private static LLVMValueRef Convert([NotNull] IType toType, [NotNull] IType fromType, [NotNull] IValue constClassInstance, LLVMTypeRef toTypeRef) =>
             (fromType, toType) switch
             {
-                (LLVMInterfaceDescriptor, LLVMInterfaceDescriptor) => LLVMValueRef.CreateConstPointerCast(constClassInstance.Ref(), toTypeRef),
+                (LLVMInterfaceDescriptor fromInterfaceType, LLVMInterfaceDescriptor toInterfaceType) => LLVMValueRef.CreateConstPointerCast(CreateCastInterfaceToInterface(toInterfaceType, fromInterfaceType, constClassInstance), toTypeRef),
                 (LLVMStruct fromClassType, LLVMPointer { PointeeType: LLVMInterfaceDescriptor toInterfaceType }) => CreateCastClassToInterface(fromClassType, toInterfaceType, constClassInstance),
                 (LLVMStruct fromClassType, LLVMInterfaceDescriptor toInterfaceType) => CreateCastClassToInterface(fromClassType, toInterfaceType, constClassInstance),
                 (_, LLVMStruct) => LLVMValueRef.CreateConstPointerCast(constClassInstance.Ref(), toTypeRef),
                 _ => throw new BuilderException($"Cannot statically convert from {fromType.Name} to {toType.Name}")
             };
 
+
+        /// <summary>The slot of <paramref name="toInterfaceType"/> in the lattice of <paramref name="fromInterfaceType"/>, as BasicBlockBuilder converts at run time.</summary>
+        private static LLVMValueRef CreateCastInterfaceToInterface([NotNull] LLVMInterfaceDescriptor toInterfaceType, [NotNull] LLVMInterfaceDescriptor fromInterfaceType, [NotNull] IValue constInterfaceInstance)
+        {
+            uint? relativeIndexOfInheritanceMemberToLattice = fromInterfaceType.GetRelativeIndexOfInheritanceLatticeMember(toInterfaceType);
+            LLVMTypeRef ptrPtrToLatticeInterfaceType = LLVMTypeRef.CreatePointer(LLVMTypeRef.CreatePointer(fromInterfaceType.Ref(), 0u), 0u);
+            LLVMValueRef descrsArrayPtrPtr = LLVMValueRef.CreateConstPointerCast(constInterfaceInstance.Ref(), ptrPtrToLatticeInterfaceType);
+            return relativeIndexOfInheritanceMemberToLattice != null
+                ? LLVMValueRef.CreateConstGEP(descrsArrayPtrPtr, new[] { LLVMValueRef.CreateConstInt(LLVMTypeRef.Int32, relativeIndexOfInheritanceMemberToLattice.Value) })
+                : descrsArrayPtrPtr;
+        }
 
         private static LLVMValueRef CreateCastClassToInterface([NotNull] LLVMStruct classType, [NotNull] LLVMInterfaceDescriptor interfaceDescriptorType, [NotNull] IValue constClassInstance)
         {
