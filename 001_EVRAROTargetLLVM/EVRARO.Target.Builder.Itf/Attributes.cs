@@ -21,8 +21,6 @@ namespace EVRARO.Target.Builder.Itf
 
         [CanBeNull]
         public string Value { get; }
-
-        public override string ToString() => $"{Key}={Value}";
     }
 
     /// <summary>

@@ -53,8 +53,6 @@ namespace EVRARO.Target.Builder.Itf
 
         [CanBeNull]
         public IInitializer DefaultValue { get; }
-
-        public override string ToString() => $"{Name} : {Type.Name}";
     }
 
     /// <summary>A value handed to the parameter with the given name in a call.</summary>

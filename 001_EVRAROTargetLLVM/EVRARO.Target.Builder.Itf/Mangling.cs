@@ -1,21 +1,13 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text;
 using JetBrains.Annotations;
 
 namespace EVRARO.Target.Builder.Itf
 {
     /// <summary>
-    /// Makes the symbol of a function from its name and its parameters, so that overloads do not clash.
+    /// Makes the symbol of a function from its name and its parameters, so that overloads do not clash:
+    /// the printed name and, per parameter, <c>$$</c>, its direction and passing codes and its type name.
     /// </summary>
-    /// <remarks>
-    /// The symbol is the printed name, escaped, and, when there are parameters, <c>$$</c> and per
-    /// parameter its direction, its passing and its escaped type name, joined by <c>$$</c>.
-    /// Escaping keeps ASCII letters, digits, <c>_</c> and <c>.</c> (a leading digit excepted) and writes
-    /// every other UTF-16 unit as <c>$</c> and four hex digits. An escaped text holds a <c>$</c> only before
-    /// a hex digit, so <c>$$</c> separates unambiguously, and the symbol uses only characters that LLVM
-    /// takes in an unquoted name. Parameter names and the return type do not take part.
-    /// </remarks>
     [PublicAPI]
     public static class Mangling
     {
@@ -24,8 +16,7 @@ namespace EVRARO.Target.Builder.Itf
         [NotNull]
         public static string MangleFunction(ref FullyQualifiedName name, [CanBeNull, ItemNotNull] IEnumerable<Parameter> parameters)
         {
-            var symbol = new StringBuilder();
-            AppendEscaped(symbol, name.ToString());
+            var symbol = new StringBuilder(name.ToString());
             if (parameters == null)
             {
                 return symbol.ToString();
@@ -35,29 +26,11 @@ namespace EVRARO.Target.Builder.Itf
             {
                 symbol.Append(ParameterSeparator)
                     .Append(DirectionCode(parameter.Direction))
-                    .Append(PassingCode(parameter.Passing));
-                AppendEscaped(symbol, parameter.Type.Name.ToString());
+                    .Append(PassingCode(parameter.Passing))
+                    .Append(parameter.Type.Name.ToString());
             }
 
             return symbol.ToString();
-        }
-
-        private static void AppendEscaped([NotNull] StringBuilder symbol, [NotNull] string text)
-        {
-            for (var i = 0; i < text.Length; i++)
-            {
-                var c = text[i];
-                var isDigit = c >= '0' && c <= '9';
-                var keep = (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || c == '_' || c == '.' || (isDigit && i > 0);
-                if (keep)
-                {
-                    symbol.Append(c);
-                }
-                else
-                {
-                    symbol.Append('$').Append(((int) c).ToString("X4", CultureInfo.InvariantCulture));
-                }
-            }
         }
 
         private static char DirectionCode(ParameterDirection direction)

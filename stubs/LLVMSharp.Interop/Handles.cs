@@ -58,7 +58,7 @@ namespace LLVMSharp.Interop
     {
     }
 
-    public unsafe partial struct LLVMMetadataRef : IEquatable<LLVMMetadataRef>
+    public unsafe partial struct LLVMMetadataRef
     {
         public IntPtr Handle;
 
@@ -70,19 +70,9 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMMetadataRef(LLVMOpaqueMetadata* value) => new LLVMMetadataRef((IntPtr)value);
 
         public static implicit operator LLVMOpaqueMetadata*(LLVMMetadataRef value) => (LLVMOpaqueMetadata*)value.Handle;
-
-        public static bool operator ==(LLVMMetadataRef left, LLVMMetadataRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMMetadataRef left, LLVMMetadataRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMMetadataRef other && Equals(other);
-
-        public bool Equals(LLVMMetadataRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
     }
 
-    public unsafe partial struct LLVMDIBuilderRef : IEquatable<LLVMDIBuilderRef>
+    public unsafe partial struct LLVMDIBuilderRef
     {
         public IntPtr Handle;
 
@@ -94,19 +84,9 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMDIBuilderRef(LLVMOpaqueDIBuilder* value) => new LLVMDIBuilderRef((IntPtr)value);
 
         public static implicit operator LLVMOpaqueDIBuilder*(LLVMDIBuilderRef value) => (LLVMOpaqueDIBuilder*)value.Handle;
-
-        public static bool operator ==(LLVMDIBuilderRef left, LLVMDIBuilderRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMDIBuilderRef left, LLVMDIBuilderRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMDIBuilderRef other && Equals(other);
-
-        public bool Equals(LLVMDIBuilderRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
     }
 
-    public unsafe partial struct LLVMTargetDataRef : IEquatable<LLVMTargetDataRef>
+    public unsafe partial struct LLVMTargetDataRef
     {
         public IntPtr Handle;
 
@@ -118,19 +98,9 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMTargetDataRef(LLVMOpaqueTargetData* value) => new LLVMTargetDataRef((IntPtr)value);
 
         public static implicit operator LLVMOpaqueTargetData*(LLVMTargetDataRef value) => (LLVMOpaqueTargetData*)value.Handle;
-
-        public static bool operator ==(LLVMTargetDataRef left, LLVMTargetDataRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMTargetDataRef left, LLVMTargetDataRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMTargetDataRef other && Equals(other);
-
-        public bool Equals(LLVMTargetDataRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
     }
 
-    public unsafe partial struct LLVMMemoryBufferRef : IEquatable<LLVMMemoryBufferRef>
+    public unsafe partial struct LLVMMemoryBufferRef
     {
         public IntPtr Handle;
 
@@ -142,19 +112,9 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMMemoryBufferRef(LLVMOpaqueMemoryBuffer* value) => new LLVMMemoryBufferRef((IntPtr)value);
 
         public static implicit operator LLVMOpaqueMemoryBuffer*(LLVMMemoryBufferRef value) => (LLVMOpaqueMemoryBuffer*)value.Handle;
-
-        public static bool operator ==(LLVMMemoryBufferRef left, LLVMMemoryBufferRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMMemoryBufferRef left, LLVMMemoryBufferRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMMemoryBufferRef other && Equals(other);
-
-        public bool Equals(LLVMMemoryBufferRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
     }
 
-    public unsafe partial struct LLVMPassManagerRef : IEquatable<LLVMPassManagerRef>
+    public unsafe partial struct LLVMPassManagerRef
     {
         public IntPtr Handle;
 
@@ -166,19 +126,9 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMPassManagerRef(LLVMOpaquePassManager* value) => new LLVMPassManagerRef((IntPtr)value);
 
         public static implicit operator LLVMOpaquePassManager*(LLVMPassManagerRef value) => (LLVMOpaquePassManager*)value.Handle;
-
-        public static bool operator ==(LLVMPassManagerRef left, LLVMPassManagerRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMPassManagerRef left, LLVMPassManagerRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMPassManagerRef other && Equals(other);
-
-        public bool Equals(LLVMPassManagerRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
     }
 
-    public unsafe partial struct LLVMBasicBlockRef : IEquatable<LLVMBasicBlockRef>
+    public unsafe partial struct LLVMBasicBlockRef
     {
         public IntPtr Handle;
 
@@ -190,19 +140,9 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMBasicBlockRef(LLVMOpaqueBasicBlock* value) => new LLVMBasicBlockRef((IntPtr)value);
 
         public static implicit operator LLVMOpaqueBasicBlock*(LLVMBasicBlockRef value) => (LLVMOpaqueBasicBlock*)value.Handle;
-
-        public static bool operator ==(LLVMBasicBlockRef left, LLVMBasicBlockRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMBasicBlockRef left, LLVMBasicBlockRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMBasicBlockRef other && Equals(other);
-
-        public bool Equals(LLVMBasicBlockRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
     }
 
-    public unsafe partial struct LLVMExecutionEngineRef : IEquatable<LLVMExecutionEngineRef>
+    public unsafe partial struct LLVMExecutionEngineRef
     {
         public IntPtr Handle;
 
@@ -214,16 +154,6 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMExecutionEngineRef(LLVMOpaqueExecutionEngine* value) => new LLVMExecutionEngineRef((IntPtr)value);
 
         public static implicit operator LLVMOpaqueExecutionEngine*(LLVMExecutionEngineRef value) => (LLVMOpaqueExecutionEngine*)value.Handle;
-
-        public static bool operator ==(LLVMExecutionEngineRef left, LLVMExecutionEngineRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMExecutionEngineRef left, LLVMExecutionEngineRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMExecutionEngineRef other && Equals(other);
-
-        public bool Equals(LLVMExecutionEngineRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
     }
 
     public unsafe partial struct LLVMMCJITCompilerOptions

@@ -165,14 +165,8 @@ namespace LLVMSharp.Interop
         [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMConstPointerCast", ExactSpelling = true)]
         internal static extern LLVMOpaqueValue* ConstPointerCast(LLVMOpaqueValue* ConstantVal, LLVMOpaqueType* ToType);
 
-        [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMGetLinkage", ExactSpelling = true)]
-        internal static extern LLVMLinkage GetLinkage(LLVMOpaqueValue* Global);
-
         [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMSetLinkage", ExactSpelling = true)]
         internal static extern void SetLinkage(LLVMOpaqueValue* Global, LLVMLinkage Linkage);
-
-        [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMGetVisibility", ExactSpelling = true)]
-        internal static extern LLVMVisibility GetVisibility(LLVMOpaqueValue* Global);
 
         [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMSetVisibility", ExactSpelling = true)]
         internal static extern void SetVisibility(LLVMOpaqueValue* Global, LLVMVisibility Viz);
@@ -180,20 +174,11 @@ namespace LLVMSharp.Interop
         [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMGlobalSetMetadata", ExactSpelling = true)]
         public static extern void GlobalSetMetadata(LLVMOpaqueValue* Global, uint Kind, LLVMOpaqueMetadata* MD);
 
-        [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMGetInitializer", ExactSpelling = true)]
-        internal static extern LLVMOpaqueValue* GetInitializer(LLVMOpaqueValue* GlobalVar);
-
         [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMSetInitializer", ExactSpelling = true)]
         internal static extern void SetInitializer(LLVMOpaqueValue* GlobalVar, LLVMOpaqueValue* ConstantVal);
 
-        [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMIsGlobalConstant", ExactSpelling = true)]
-        internal static extern int IsGlobalConstant(LLVMOpaqueValue* GlobalVar);
-
         [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMSetGlobalConstant", ExactSpelling = true)]
         internal static extern void SetGlobalConstant(LLVMOpaqueValue* GlobalVar, int IsConstant);
-
-        [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMGetVolatile", ExactSpelling = true)]
-        internal static extern int GetVolatile(LLVMOpaqueValue* MemoryAccessInst);
 
         [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl, EntryPoint = "LLVMSetVolatile", ExactSpelling = true)]
         internal static extern void SetVolatile(LLVMOpaqueValue* MemoryAccessInst, int IsVolatile);

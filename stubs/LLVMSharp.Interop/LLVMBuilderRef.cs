@@ -5,7 +5,7 @@ using System;
 
 namespace LLVMSharp.Interop
 {
-    public unsafe partial struct LLVMBuilderRef : IEquatable<LLVMBuilderRef>
+    public unsafe partial struct LLVMBuilderRef
     {
         public IntPtr Handle;
 
@@ -17,16 +17,6 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMBuilderRef(LLVMOpaqueBuilder* value) => new LLVMBuilderRef((IntPtr)value);
 
         public static implicit operator LLVMOpaqueBuilder*(LLVMBuilderRef value) => (LLVMOpaqueBuilder*)value.Handle;
-
-        public static bool operator ==(LLVMBuilderRef left, LLVMBuilderRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMBuilderRef left, LLVMBuilderRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMBuilderRef other && Equals(other);
-
-        public bool Equals(LLVMBuilderRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
 
         public LLVMValueRef BuildAdd(LLVMValueRef LHS, LLVMValueRef RHS, string Name = "")
         {

@@ -5,7 +5,7 @@ using System;
 
 namespace LLVMSharp.Interop
 {
-    public unsafe partial struct LLVMContextRef : IEquatable<LLVMContextRef>
+    public unsafe partial struct LLVMContextRef
     {
         public IntPtr Handle;
 
@@ -17,16 +17,6 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMContextRef(LLVMOpaqueContext* value) => new LLVMContextRef((IntPtr)value);
 
         public static implicit operator LLVMOpaqueContext*(LLVMContextRef value) => (LLVMOpaqueContext*)value.Handle;
-
-        public static bool operator ==(LLVMContextRef left, LLVMContextRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMContextRef left, LLVMContextRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMContextRef other && Equals(other);
-
-        public bool Equals(LLVMContextRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
 
         /// <summary>LLVMStructCreateNamed: an opaque named struct whose body is set later.</summary>
         public LLVMTypeRef CreateNamedStruct(string Name)

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 namespace LLVMSharp.Interop
 {
-    public unsafe partial struct LLVMModuleRef : IEquatable<LLVMModuleRef>
+    public unsafe partial struct LLVMModuleRef
     {
         public IntPtr Handle;
 
@@ -18,16 +18,6 @@ namespace LLVMSharp.Interop
         public static implicit operator LLVMModuleRef(LLVMOpaqueModule* value) => new LLVMModuleRef((IntPtr)value);
 
         public static implicit operator LLVMOpaqueModule*(LLVMModuleRef value) => (LLVMOpaqueModule*)value.Handle;
-
-        public static bool operator ==(LLVMModuleRef left, LLVMModuleRef right) => left.Handle == right.Handle;
-
-        public static bool operator !=(LLVMModuleRef left, LLVMModuleRef right) => left.Handle != right.Handle;
-
-        public override bool Equals(object obj) => obj is LLVMModuleRef other && Equals(other);
-
-        public bool Equals(LLVMModuleRef other) => Handle == other.Handle;
-
-        public override int GetHashCode() => Handle.GetHashCode();
 
         /// <summary>LLVMModuleCreateWithName: a module in the global context.</summary>
         public static LLVMModuleRef CreateWithName(string ModuleID)

@@ -80,19 +80,16 @@ namespace LLVMSharp.Interop
 
         public LLVMValueRef Initializer
         {
-            get => LLVM.GetInitializer(this);
             set => LLVM.SetInitializer(this, value);
         }
 
         public bool IsGlobalConstant
         {
-            get => LLVM.IsGlobalConstant(this) != 0;
             set => LLVM.SetGlobalConstant(this, value ? 1 : 0);
         }
 
         public LLVMLinkage Linkage
         {
-            get => LLVM.GetLinkage(this);
             set => LLVM.SetLinkage(this, value);
         }
 
@@ -125,14 +122,12 @@ namespace LLVMSharp.Interop
 
         public LLVMVisibility Visibility
         {
-            get => LLVM.GetVisibility(this);
             set => LLVM.SetVisibility(this, value);
         }
 
-        /// <summary>LLVMGetVolatile and LLVMSetVolatile, which LLVM defines for loads, stores and atomic instructions.</summary>
+        /// <summary>LLVMSetVolatile, which LLVM defines for loads, stores and atomic instructions.</summary>
         public bool Volatile
         {
-            get => LLVM.GetVolatile(this) != 0;
             set => LLVM.SetVolatile(this, value ? 1 : 0);
         }
 

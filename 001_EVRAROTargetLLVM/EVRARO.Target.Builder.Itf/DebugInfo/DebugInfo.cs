@@ -7,7 +7,7 @@ namespace EVRARO.Target.Builder.Itf.DebugInfo
     [PublicAPI]
     public sealed class DebugLocation
     {
-        /// <summary>No source: an empty source name at line and column 0.</summary>
+        /// <summary>No source: the source name "unknown" at line and column 0.</summary>
         [NotNull]
         public static DebugLocation None { get; } = new DebugLocation("unknown", 0, 0);
 
@@ -25,8 +25,6 @@ namespace EVRARO.Target.Builder.Itf.DebugInfo
         public int StartLine { get; }
 
         public int StartColumn { get; }
-
-        public override string ToString() => $"{SourceName}({StartLine},{StartColumn})";
     }
 
     [PublicAPI]

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using EVRARO.Target.Builder.Itf;
 using Xunit;
 using Attribute = EVRARO.Target.Builder.Itf.Attribute;
@@ -7,12 +6,8 @@ namespace EVRARO.Tests.Itf
 {
     public sealed class BuilderInterfaceTests
     {
-        // An identifier that LLVM IR takes without quotes.
-        private static readonly Regex UnquotedLlvmName = new Regex("^[-a-zA-Z$._][-a-zA-Z$._0-9]*$");
-
         private static readonly IType Int16 = new TestType("Int16");
         private static readonly IType Int32 = new TestType("Int32");
-        private static readonly IType Int32Pointer = new TestType("Int32*");
 
         [Fact]
         public void FullyQualifiedName_IsEqualAndHashedByItsPrintedForm_WhetherBuiltFromPartsOrFromAString()
@@ -33,17 +28,6 @@ namespace EVRARO.Tests.Itf
         }
 
         [Fact]
-        public void FullyQualifiedName_FromAString_IsOnePartTakenAsItIs()
-        {
-            FullyQualifiedName name = "$A.f_B";
-
-            Assert.Equal(new[] { "$A.f_B" }, name.Parts);
-            Assert.Equal("$A.f_B", name.LocalName);
-            Assert.Equal("$A.f_B", name.ToString());
-            Assert.Equal(string.Empty, default(FullyQualifiedName).ToString());
-        }
-
-        [Fact]
         public void Mangling_GivesOverloadsWithOtherParameterTypesOtherSymbols_AndEqualSignaturesTheSameSymbol()
         {
             FullyQualifiedName name = new FullyQualifiedName("Add", new[] { "Lib" });
@@ -52,14 +36,12 @@ namespace EVRARO.Tests.Itf
             var intIntRenamed = Mangling.MangleFunction(ref name, new[] { new Parameter(Int32, "x"), new Parameter(Int32, "y") });
             var intShort = name.MangleFunction(new[] { new Parameter(Int32, "a"), new Parameter(Int16, "b") });
             var intByRef = name.MangleFunction(new[] { new Parameter(Int32, "a"), new Parameter(Int32, "b", ParameterDirection.Input, ParameterPassing.ByReference) });
-            var pointer = name.MangleFunction(new[] { new Parameter(Int32Pointer, "a") });
             var none = name.MangleFunction(null);
 
             Assert.Equal(intInt, intIntRenamed);
             Assert.Equal(none, name.MangleFunction(Array.Empty<Parameter>()));
-            Assert.Equal(5, new[] { intInt, intShort, intByRef, pointer, none }.Distinct().Count());
-            Assert.All(new[] { intInt, intShort, intByRef, pointer, none, ((FullyQualifiedName)"1 $x").MangleFunction(null) },
-                symbol => Assert.Matches(UnquotedLlvmName, symbol));
+            Assert.Equal(4, new[] { intInt, intShort, intByRef, none }.Distinct().Count());
+            Assert.Equal("Lib.Add$$INInt32$$IRInt32", intByRef);
         }
 
         [Fact]

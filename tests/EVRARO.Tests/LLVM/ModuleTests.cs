@@ -87,38 +87,38 @@ public class ModuleTests
     {
         var t = new TestModule("Operations", TestModule.ExeParams()); // shifts are runtime functions
         ITypeSystem ts = t.Types;
-        var (main, b) = t.AddFunction("Main");
-        IValue X = t.Int(main, x), Y = t.Int(main, y);
-        IValue Byte(int v) => main.CreateImmediate(ts.Byte8, new[] { (byte)v });
-        IValue Bool(IValue v) => b.CreateConvert(ts.Int32, ts.Bool, v);
-        IValue result = operation switch
+        int result = t.RunMain((main, b) =>
         {
-            "add" => b.CreateAdd(ts.Int32, X, Y),
-            "sub" => b.CreateSub(ts.Int32, X, Y),
-            "mul" => b.CreateMul(ts.Int32, X, Y),
-            "udiv" => b.CreateDiv(ts.UInt32, X, Y),
-            "and" => b.CreateAnd(ts.Int32, X, Y),
-            "or" => b.CreateOr(ts.Int32, X, Y),
-            "xor" => b.CreateXOr(ts.Int32, X, Y),
-            "not" => b.CreateConvert(ts.Int32, ts.Byte8, b.CreateBitwiseNegation(ts.Byte8, Byte(x))),
-            "gt" => Bool(b.CreateCompareGreaterThan(ts.Int32, X, Y)),
-            "ge" => Bool(b.CreateCompareGreaterEqualThan(ts.Int32, X, Y)),
-            "lt" => Bool(b.CreateCompareLessThan(ts.Int32, X, Y)),
-            "le" => Bool(b.CreateCompareLessEqualThan(ts.Int32, X, Y)),
-            "eq" => Bool(b.CreateCompareEqual(ts.Int32, X, Y)),
-            "ne" => Bool(b.CreateCompareNotEqual(ts.Int32, X, Y)),
-            "rotl" => b.CreateConvert(ts.Int32, ts.Byte8, b.CreateRotateLeft(ts.Byte8, Byte(x), ts.Byte8, Byte(y))),
-            "rotr" => b.CreateConvert(ts.Int32, ts.Byte8, b.CreateRotateRight(ts.Byte8, Byte(x), ts.Byte8, Byte(y))),
-            "shl" => b.CreateShiftLeft(ts.Int32, X, ts.Int32, Y),
-            "shr" => b.CreateShiftRight(ts.Int32, X, ts.Int32, Y),
-            "sext" => b.CreateConvert(ts.Int32, ts.Int8, main.CreateImmediate(ts.Int8, new[] { (byte)(sbyte)x })),
-            "trunc" => b.CreateConvert(ts.Int32, ts.UInt8, b.CreateConvert(ts.UInt8, ts.Int32, X)),
-            _ => throw new ArgumentException(operation),
-        };
-        t.Return(main, b, result);
-        main.Finish();
+            IValue X = t.Int(main, x), Y = t.Int(main, y);
+            IValue Byte(int v) => main.CreateImmediate(ts.Byte8, new[] { (byte)v });
+            IValue Bool(IValue v) => b.CreateConvert(ts.Int32, ts.Bool, v);
+            return operation switch
+            {
+                "add" => b.CreateAdd(ts.Int32, X, Y),
+                "sub" => b.CreateSub(ts.Int32, X, Y),
+                "mul" => b.CreateMul(ts.Int32, X, Y),
+                "udiv" => b.CreateDiv(ts.UInt32, X, Y),
+                "and" => b.CreateAnd(ts.Int32, X, Y),
+                "or" => b.CreateOr(ts.Int32, X, Y),
+                "xor" => b.CreateXOr(ts.Int32, X, Y),
+                "not" => b.CreateConvert(ts.Int32, ts.Byte8, b.CreateBitwiseNegation(ts.Byte8, Byte(x))),
+                "gt" => Bool(b.CreateCompareGreaterThan(ts.Int32, X, Y)),
+                "ge" => Bool(b.CreateCompareGreaterEqualThan(ts.Int32, X, Y)),
+                "lt" => Bool(b.CreateCompareLessThan(ts.Int32, X, Y)),
+                "le" => Bool(b.CreateCompareLessEqualThan(ts.Int32, X, Y)),
+                "eq" => Bool(b.CreateCompareEqual(ts.Int32, X, Y)),
+                "ne" => Bool(b.CreateCompareNotEqual(ts.Int32, X, Y)),
+                "rotl" => b.CreateConvert(ts.Int32, ts.Byte8, b.CreateRotateLeft(ts.Byte8, Byte(x), ts.Byte8, Byte(y))),
+                "rotr" => b.CreateConvert(ts.Int32, ts.Byte8, b.CreateRotateRight(ts.Byte8, Byte(x), ts.Byte8, Byte(y))),
+                "shl" => b.CreateShiftLeft(ts.Int32, X, ts.Int32, Y),
+                "shr" => b.CreateShiftRight(ts.Int32, X, ts.Int32, Y),
+                "sext" => b.CreateConvert(ts.Int32, ts.Int8, main.CreateImmediate(ts.Int8, new[] { (byte)(sbyte)x })),
+                "trunc" => b.CreateConvert(ts.Int32, ts.UInt8, b.CreateConvert(ts.UInt8, ts.Int32, X)),
+                _ => throw new ArgumentException(operation),
+            };
+        });
 
-        Assert.Equal(expected, TestModule.Run(t.Finish(), "Main"));
+        Assert.Equal(expected, result);
     }
 
     [Fact]
@@ -186,20 +186,21 @@ public class ModuleTests
         t.Return(counter, c, c.CreateAdd(ts.Int32, count, total));
         counter.Finish();
 
-        var (main, m) = t.AddFunction("Main");
-        IValue local = main.CreateNamedValue("local", ts.Int32);
-        main.SetValueInitializer("local", ts.CreateScalarInitializer(ts.Int32, BitConverter.GetBytes(100)));
-        IValue shared = main.CreateExternNamedValue("Shared", ts.Int32);
-        main.SetValueInitializer("Shared", ts.CreateScalarInitializer(ts.Int32, BitConverter.GetBytes(5)));
-        IValue temporary = m.CreateValue(ts.Int32);
-        m.CreateCall(counter, Array.Empty<Argument>());
-        m.CreateCall(counter, Array.Empty<Argument>());
-        m.CreateAssign(ts.Int32, temporary, m.CreateCall(counter, Array.Empty<Argument>()));
-        t.Return(main, m, m.CreateAdd(ts.Int32, temporary, m.CreateAdd(ts.Int32, local, shared)));
-        main.Finish();
+        int result = t.RunMain((main, m) =>
+        {
+            IValue local = main.CreateNamedValue("local", ts.Int32);
+            main.SetValueInitializer("local", ts.CreateScalarInitializer(ts.Int32, BitConverter.GetBytes(100)));
+            IValue shared = main.CreateExternNamedValue("Shared", ts.Int32);
+            main.SetValueInitializer("Shared", ts.CreateScalarInitializer(ts.Int32, BitConverter.GetBytes(5)));
+            IValue temporary = m.CreateValue(ts.Int32);
+            m.CreateCall(counter, Array.Empty<Argument>());
+            m.CreateCall(counter, Array.Empty<Argument>());
+            m.CreateAssign(ts.Int32, temporary, m.CreateCall(counter, Array.Empty<Argument>()));
+            return m.CreateAdd(ts.Int32, temporary, m.CreateAdd(ts.Int32, local, shared));
+        });
 
         // the third call: count 3, total 6
-        Assert.Equal(114, TestModule.Run(t.Finish(), "Main"));
+        Assert.Equal(114, result);
     }
 
     [Fact]
@@ -236,14 +237,15 @@ public class ModuleTests
     {
         var t = new TestModule("Intrinsics", TestModule.LibParams());
         ITypeSystem ts = t.Types;
-        var (main, b) = t.AddFunction("Main");
-        IValue swapped = b.CreateIntrinsicCall("llvm.bswap.i16", new[] { new Argument("id", main.CreateImmediate(ts.Byte16, new byte[] { 0x00, 0x03 })) });
-        Assert.Throws<BuilderException>(() => b.CreateIntrinsicCall("no_such_intrinsic", Array.Empty<Argument>()));
-        Assert.Throws<BuilderException>(() => b.AddInlineAssembler("nop"));
-        Assert.Throws<BuilderException>(() => main.CreateAssemblerBlock("nop"));
-        t.Return(main, b, b.CreateConvert(ts.Int32, ts.Byte16, swapped));
-        main.Finish();
+        int result = t.RunMain((main, b) =>
+        {
+            IValue swapped = b.CreateIntrinsicCall("llvm.bswap.i16", new[] { new Argument("id", main.CreateImmediate(ts.Byte16, new byte[] { 0x00, 0x03 })) });
+            Assert.Throws<BuilderException>(() => b.CreateIntrinsicCall("no_such_intrinsic", Array.Empty<Argument>()));
+            Assert.Throws<BuilderException>(() => b.AddInlineAssembler("nop"));
+            Assert.Throws<BuilderException>(() => main.CreateAssemblerBlock("nop"));
+            return b.CreateConvert(ts.Int32, ts.Byte16, swapped);
+        });
 
-        Assert.Equal(3, TestModule.Run(t.Finish(), "Main"));
+        Assert.Equal(3, result);
     }
 }

@@ -16,13 +16,14 @@ public class TypeTests
             .AddMember("y", t.Types.Int32)
             .Build();
         IValue p = t.Module.CreateGlobalVariable("P", point);
-        var (main, b) = t.AddFunction("Main");
-        IValue y = b.CreateMemberAccess(point, p, "y");
-        b.CreateAssign(t.Types.Int32, y, b.CreateAdd(t.Types.Int32, y, t.Int(main, 2)));
-        t.Return(main, b, b.CreateAdd(t.Types.Int32, b.CreateMemberAccess(point, p, "x"), y));
-        main.Finish();
+        int result = t.RunMain((main, b) =>
+        {
+            IValue y = b.CreateMemberAccess(point, p, "y");
+            b.CreateAssign(t.Types.Int32, y, b.CreateAdd(t.Types.Int32, y, t.Int(main, 2)));
+            return b.CreateAdd(t.Types.Int32, b.CreateMemberAccess(point, p, "x"), y);
+        });
 
-        Assert.Equal(42, TestModule.Run(t.Finish(), "Main"));
+        Assert.Equal(42, result);
     }
 
     [Fact]
@@ -34,13 +35,14 @@ public class TypeTests
         Assert.Same(myInt, t.Types.GetType("MyInt"));
         Assert.Throws<BuilderException>(() => t.Types.AddType(t.Types.CreateAliasType("MyInt", t.Types.Int16)));
 
-        var (main, b) = t.AddFunction("Main");
-        IValue v = main.CreateNamedValue("v", myInt, t.Types.CreateScalarInitializer(myInt, BitConverter.GetBytes(40)));
-        b.CreateAssign(myInt, main.GetValue("ret"), b.CreateAdd(myInt, v, t.Int(main, 2)));
-        t.Return(main, b);
-        main.Finish();
+        int result = t.RunMain((main, b) =>
+        {
+            IValue v = main.CreateNamedValue("v", myInt, t.Types.CreateScalarInitializer(myInt, BitConverter.GetBytes(40)));
+            b.CreateAssign(myInt, main.GetValue("ret"), b.CreateAdd(myInt, v, t.Int(main, 2)));
+            return null;
+        });
 
-        Assert.Equal(42, TestModule.Run(t.Finish(), "Main"));
+        Assert.Equal(42, result);
     }
 
     /// <summary>A[3..5] := [10, 20, 30]; B[1..2, -1..1] := [1..6]; R : REF_TO ARRAY[*, *] := REF(B).</summary>
@@ -61,18 +63,18 @@ public class TypeTests
         IValue bVar = t.Module.CreateGlobalVariable("B", bType);
         IValue rVar = t.Module.CreateGlobalVariable("R", refType, t.Types.CreateReferenceInitializer(refType, bVar));
 
-        var (main, b) = t.AddFunction("Main");
-        (IType, IValue) I(int i) => (t.Types.Int32, t.Int(main, i));
-        IValue element = access switch
+        int result = t.RunMain((main, b) =>
         {
-            "A[5]" => b.CreateArrayAccess(a, aVar, new[] { I(5) }),
-            "B[2,0]" => b.CreateArrayAccess(bType, bVar, new[] { I(2), I(0) }),
-            _ => b.CreateArrayAccess(unbound, b.CreateDereference(refType, rVar), new[] { I(1), I(1) }),
-        };
-        t.Return(main, b, element);
-        main.Finish();
+            (IType, IValue) I(int i) => (t.Types.Int32, t.Int(main, i));
+            return access switch
+            {
+                "A[5]" => b.CreateArrayAccess(a, aVar, new[] { I(5) }),
+                "B[2,0]" => b.CreateArrayAccess(bType, bVar, new[] { I(2), I(0) }),
+                _ => b.CreateArrayAccess(unbound, b.CreateDereference(refType, rVar), new[] { I(1), I(1) }),
+            };
+        });
 
-        Assert.Equal(expected, TestModule.Run(t.Finish(), "Main"));
+        Assert.Equal(expected, result);
     }
 
     [Fact]
@@ -81,15 +83,16 @@ public class TypeTests
         var t = new TestModule("Pointers", TestModule.LibParams());
         IType intPtr = t.Types.CreatePointerType("IntPtr", t.Types.Int32);
         IValue x = t.Module.CreateGlobalVariable("X", t.Types.Int32, Init(t, 40));
-        var (main, b) = t.AddFunction("Main");
-        IValue p = main.CreateNamedValue("p", intPtr);
-        b.CreateAssign(intPtr, p, b.CreateAddressOf(intPtr, x));
-        IValue target = b.CreateDereference(intPtr, p);
-        b.CreateAssign(t.Types.Int32, target, b.CreateAdd(t.Types.Int32, target, t.Int(main, 2)));
-        t.Return(main, b, x);
-        main.Finish();
+        int result = t.RunMain((main, b) =>
+        {
+            IValue p = main.CreateNamedValue("p", intPtr);
+            b.CreateAssign(intPtr, p, b.CreateAddressOf(intPtr, x));
+            IValue target = b.CreateDereference(intPtr, p);
+            b.CreateAssign(t.Types.Int32, target, b.CreateAdd(t.Types.Int32, target, t.Int(main, 2)));
+            return x;
+        });
 
-        Assert.Equal(42, TestModule.Run(t.Finish(), "Main"));
+        Assert.Equal(42, result);
     }
 
     [Fact]
@@ -114,11 +117,7 @@ public class TypeTests
         IValue later = t.Module.CreateGlobalVariable("Later", t.Types.Int32);
         t.Module.SetVariableInitializer("Later", Init(t, 10));
         IValue retained = t.Module.CreateRetentiveVariable("Retained", t.Types.Int32, Init(t, 2));
-        var (main, b) = t.AddFunction("Main");
-        t.Return(main, b, b.CreateAdd(t.Types.Int32, b.CreateAdd(t.Types.Int32, g, later), retained));
-        main.Finish();
-
-        Assert.Equal(42, TestModule.Run(t.Finish(), "Main"));
+        Assert.Equal(42, t.RunMain((main, b) => b.CreateAdd(t.Types.Int32, b.CreateAdd(t.Types.Int32, g, later), retained)));
     }
 
     [Theory]
@@ -171,15 +170,16 @@ public class TypeTests
             ["%MB7"] = (ts.Byte8, t.Module.CreateGlobalVariable("MB7", ts.Byte8, GlobalMemoryArea.Memory, new Offset(7, 0))),
             ["%MD4"] = (ts.Byte32, md4),
         };
-        var (main, b) = t.AddFunction("Main");
-        b.CreateAssign(ts.Byte16, iw0, main.CreateImmediate(ts.Byte16, BitConverter.GetBytes((ushort)0x1234)));
-        b.CreateAssign(ts.Bool, qx13, main.CreateImmediate(ts.Bool, new byte[] { 1 }));
-        b.CreateAssign(ts.Byte32, md4, main.CreateImmediate(ts.Byte32, BitConverter.GetBytes(0x01020304)));
-        var (type, value) = vars[read];
-        t.Return(main, b, b.CreateConvert(ts.Int32, type, value));
-        main.Finish();
+        int result = t.RunMain((main, b) =>
+        {
+            b.CreateAssign(ts.Byte16, iw0, main.CreateImmediate(ts.Byte16, BitConverter.GetBytes((ushort)0x1234)));
+            b.CreateAssign(ts.Bool, qx13, main.CreateImmediate(ts.Bool, new byte[] { 1 }));
+            b.CreateAssign(ts.Byte32, md4, main.CreateImmediate(ts.Byte32, BitConverter.GetBytes(0x01020304)));
+            var (type, value) = vars[read];
+            return b.CreateConvert(ts.Int32, type, value);
+        });
 
-        Assert.Equal(expected, TestModule.Run(t.Finish(), "Main"));
+        Assert.Equal(expected, result);
     }
 
     private static IInitializer Init(TestModule t, int value) => t.Types.CreateScalarInitializer(t.Types.Int32, BitConverter.GetBytes(value));

@@ -678,7 +678,7 @@ namespace EVRARO.Target.LLVM.Builder
                 throw new BuilderException($"Missing intrinsic library '{resourceName}'.");
             }
 
-            LinkModule(moduleName, resourceStream, resourceId.EndsWith(".ll") ? StreamType.Ll : StreamType.Bitcode);
+            LinkModule(moduleName, resourceStream, StreamType.Bitcode);
         }
 
         private void LinkSystemModule()
