@@ -117,7 +117,19 @@ public class TypeTests
         IValue later = t.Module.CreateGlobalVariable("Later", t.Types.Int32);
         t.Module.SetVariableInitializer("Later", Init(t, 10));
         IValue retained = t.Module.CreateRetentiveVariable("Retained", t.Types.Int32, Init(t, 2));
-        Assert.Equal(42, t.RunMain((main, b) => b.CreateAdd(t.Types.Int32, b.CreateAdd(t.Types.Int32, g, later), retained)));
+        // a global and a static value of a type that is not built yet, so has no default initializer
+        IStructuredTypeBuilder boxBuilder = t.Types.CreateStructuredTypeBuilder("Box").AddMember("v", t.Types.Int32, Init(t, 1));
+        IType box = boxBuilder.GetForwardDeclaration();
+        IValue early = t.Module.CreateGlobalVariable("Early", box);
+        var (one, b1) = t.AddFunction("One");
+        IValue s = one.CreateStaticNamedValue("s", box);
+        boxBuilder.Build();
+        t.Module.SetVariableInitializer("Early", box.DefaultInitializer);
+        one.SetValueInitializer("s", box.DefaultInitializer);
+        t.Return(one, b1, b1.CreateMemberAccess(box, s, "v"));
+        one.Finish();
+        Assert.Equal(44, t.RunMain((main, b) => b.CreateAdd(t.Types.Int32, b.CreateAdd(t.Types.Int32, b.CreateAdd(t.Types.Int32, g, later), retained),
+            b.CreateAdd(t.Types.Int32, b.CreateMemberAccess(box, early, "v"), b.CreateCall(one, Array.Empty<Argument>())))));
     }
 
     [Theory]

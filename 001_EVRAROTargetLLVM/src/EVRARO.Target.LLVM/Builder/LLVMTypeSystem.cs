@@ -385,7 +385,7 @@ namespace EVRARO.Target.LLVM.Builder {
                     if (interfaceDescriptorInstance == null)
                     {
                         throw new BuilderException(
-                            $"Class {leafStruct.Name} has no interface descriptor instance for {interfaceDescriptor.Name}.");
+                            $"Class {leafStruct.Name} has no interface descriptor instance for {interfaceDescriptor?.Name ?? member.Name}.");
                     }
 
                     var interfaceDescriptorInitializer = LLVMValueRef.CreateConstBitCast(interfaceDescriptorInstance.Instance,

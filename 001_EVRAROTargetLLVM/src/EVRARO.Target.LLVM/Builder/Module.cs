@@ -617,7 +617,10 @@ namespace EVRARO.Target.LLVM.Builder
                 CheckAbiVersion(library);
 
                 (Stream resourceStream, StreamType type) = ReadResource(runtimeFolder, library);
-                LinkModule(library.Name, resourceStream, type);
+                using (resourceStream)
+                {
+                    LinkModule(library.Name, resourceStream, type);
+                }
             }
         }
 
@@ -652,7 +655,7 @@ namespace EVRARO.Target.LLVM.Builder
 
         private static void CheckAbiVersion([NotNull] ILibrary library)
         {
-            Stream? stream = library.OpenResource("target-meta-llvm.json");
+            using Stream? stream = library.OpenResource("target-meta-llvm.json");
             Version libraryAbiVersion = stream == null
                 ? new Version(1, 0, 0)
                 : LLVMTargetMetaReader.Read(stream).AbiVersion;
@@ -678,7 +681,7 @@ namespace EVRARO.Target.LLVM.Builder
                 throw new BuilderException($"Missing intrinsic library '{resourceName}'.");
             }
 
-            LinkModule(moduleName, resourceStream, StreamType.Bitcode);
+            LinkModule(moduleName, resourceStream, resourceId.EndsWith(".ll") ? StreamType.Ll : StreamType.Bitcode);
         }
 
         private void LinkSystemModule()
@@ -760,7 +763,7 @@ namespace EVRARO.Target.LLVM.Builder
 
             LLVMValueRef v = Ref.AddGlobal(type.Ref(), name.ToString());
             v.IsGlobalConstant = false;
-            v.Initializer = initializer?.InitialValue ?? type.AsLLVMType().DefaultInitializer.InitialValue;
+            v.Initializer = initializer?.InitialValue ?? type.AsLLVMType().DefaultInitializer?.InitialValue ?? default;
             v.Volatile = true;
 
             var alloca = new AllocaValue(v, type.AsLLVMType(), useDifferentEndian, useBitOffset);

@@ -247,6 +247,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
         {
             LLVMMetadataRef file = location.GetFile(DebugContext.DIBuilder);
             using MarshaledString marshaledName = new MarshaledString(name);
+            SetTypeDebugInfo(type.AsLLVMType());
             LLVMMetadataRef diVar  = LLVM.DIBuilderCreateGlobalVariableExpression(DebugContext.DIBuilder,
                 Function.DebugInfo, marshaledName.Value, marshaledName.Length, null, UIntPtr.Zero, file,
                 (uint) location.StartLine, type.AsLLVMType().TypeDebugInfo, 1, null, null, 0);

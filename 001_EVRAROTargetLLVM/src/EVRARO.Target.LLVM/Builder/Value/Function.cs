@@ -128,7 +128,7 @@ namespace EVRARO.Target.LLVM.Builder.Value
             ILLVMType llvmType = type.AsLLVMType();
             LLVMValueRef global = ModuleRef.AddGlobal(llvmType.Ref, $"{Name}.{name}");
             global.Linkage = LLVMLinkage.LLVMInternalLinkage;
-            global.Initializer = ((LLVMValueInitializer)initializer ?? llvmType.DefaultInitializer).InitialValue;
+            global.Initializer = ((LLVMValueInitializer)initializer ?? llvmType.DefaultInitializer)?.InitialValue ?? default;
 
             var value = new AllocaValue(global, llvmType);
             NamedValues[name] = value;

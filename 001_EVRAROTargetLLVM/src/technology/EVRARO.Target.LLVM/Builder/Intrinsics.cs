@@ -44,6 +44,8 @@ namespace EVRARO.Target.LLVM.Builder
 
                 ["llvm.pow.f32"] = () => GetOrDeclarePow(TypeSystem.Float, TypeSystem.Float),
                 ["llvm.pow.f64"] = () => GetOrDeclarePow(TypeSystem.Double, TypeSystem.Double),
+                ["llvm.powi.f32.i32"] = () => GetOrDeclarePow(TypeSystem.Float, TypeSystem.Int32),
+                ["llvm.powi.f64.i32"] = () => GetOrDeclarePow(TypeSystem.Double, TypeSystem.Int32),
 
                 ["llvm.fshl.i8"] = () => GetOrDeclareRotate(TypeSystem.Byte8, "l"),
                 ["llvm.fshl.i16"] = () => GetOrDeclareRotate(TypeSystem.Byte16, "l"),
@@ -488,8 +490,10 @@ namespace EVRARO.Target.LLVM.Builder
         {
             var exponentString = exponentType.IsInteger() ? "powi" : "pow";
             var returnTypeString = returnType.Ref.IsDouble() ? "f64" : "f32";
+            // LLVM 14 names powi after its exponent type too, which GetOrDeclarePow makes an INT
+            var exponentTypeString = exponentType.IsInteger() ? ".i32" : "";
 
-            return $"llvm.{exponentString}.{returnTypeString}";
+            return $"llvm.{exponentString}.{returnTypeString}{exponentTypeString}";
         }
         
         [NotNull]
