@@ -81,6 +81,8 @@ namespace EVRARO.Tests.IoAbstraction
             WriteStream(output.CreateOrOpenStream("m.ll"), "hello");
 
             Assert.Equal("hello", ReadStream(output.CreateOrOpenStream("m.ll")));
+            WriteStream(output.CreateOrOpenStream("m.ll", truncate: true), "hello world");
+            Assert.Equal("hello world", ReadStream(output.CreateOrOpenStream("m.ll")));
             Assert.Equal(0, output.CreateOrOpenStream("m.ll", truncate: true).Length);
             WriteStream(output.CreateOrOpenStream("m.ll", forceCreate: true), "new");
             Assert.Equal("new", ReadStream(output.CreateOrOpenStream("m.ll")));

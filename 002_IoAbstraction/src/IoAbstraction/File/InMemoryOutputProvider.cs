@@ -37,11 +37,10 @@ namespace EVRARO.IoAbstraction.File
 
                 if (!wms.CanRead) 
                 {
-                    var msr = new MemoryStream( wms.GetBuffer(), 0, (int)wms.LengthBeforeDisposing);
-                    if (truncate) {
-                        msr.SetLength(0);
-                    }
-                    return msr;
+                    var msr = new WrappedMemoryStream();
+                    msr.Write(wms.GetBuffer(), 0, (int)wms.LengthBeforeDisposing);
+                    msr.Position = 0;
+                    Name2Stream[name] = wms = msr;
                 }
 
                 if (truncate)
