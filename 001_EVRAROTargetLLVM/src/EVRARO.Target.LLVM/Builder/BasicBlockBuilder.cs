@@ -237,9 +237,9 @@ namespace EVRARO.Target.LLVM.Builder
 				var arrayAccess = CreateArrayAccess(vTable.Type, memberAccess, new[] { ((IType)TypeSystem.Int32, (IValue)new RegisterValue(funcIdxRef)) }).Ref();
 				var value = Builder.BuildLoad(arrayAccess);
 
-				var fnPtrType = Builder.BuildBitCast(value, callee.Ref.TypeOf);
+				var fnPtr = Builder.BuildBitCast(value, callee.Ref.TypeOf);
 				args[0] = Builder.BuildBitCast(args[0], callee.Instance.Value.PassingType.Ref());
-				var retVal = Builder.BuildCall(fnPtrType, args);
+				var retVal = Builder.BuildCall(fnPtr, args);
 				return CreateReturnValue(callee, retVal);
 			});
 		}
@@ -271,7 +271,7 @@ namespace EVRARO.Target.LLVM.Builder
 				}
 				else
 				{
-					if (!returnType.AsLLVMType().IsScalar)
+					if (!returnType.IsScalar)
 					{
 						var storage = (LLVMValue)CreateValue(returnType);
 						Builder.BuildStore(retVal, storage.Ref);
@@ -307,8 +307,7 @@ namespace EVRARO.Target.LLVM.Builder
 						{
 							if (param.Direction == ParameterDirection.Output || param.Direction == ParameterDirection.CopyInOut)
 							{
-								var implDeref = HandleImplicitDeref(value);
-								yield return implDeref;
+								yield return HandleImplicitDeref(value);
 							}
 							else
 							{
@@ -328,8 +327,7 @@ namespace EVRARO.Target.LLVM.Builder
 						{
 							if (value is AllocaValue || value is RegisterValue rv && rv.Ref().TypeOf.IsPointer())
 							{
-								var implDeref = HandleImplicitDeref(value);
-								yield return implDeref;
+								yield return HandleImplicitDeref(value);
 							}
 							else
 							{
@@ -522,11 +520,11 @@ namespace EVRARO.Target.LLVM.Builder
 				}
 
 				Builder.PositionAtEnd(Function.Ref.EntryBasicBlock);
-				var nenaRef = Builder.BuildAlloca(type.Ref());
+				var allocaRef = Builder.BuildAlloca(type.Ref());
 
 				if (initializer != default && initializer.Handle != IntPtr.Zero)
 				{
-					Builder.BuildStore(initializer, nenaRef);
+					Builder.BuildStore(initializer, allocaRef);
 				}
 
 				if (Function.DebugInfo.Handle != IntPtr.Zero && currentLocation != default)
@@ -536,7 +534,7 @@ namespace EVRARO.Target.LLVM.Builder
 
 				Builder.PositionAtEnd(Ref);
 
-				return new AllocaValue(nenaRef, type);
+				return new AllocaValue(allocaRef, type);
 			});
 		}
 
@@ -630,8 +628,8 @@ namespace EVRARO.Target.LLVM.Builder
 
 			if (type is LLVMString stringType)
 			{
-				var cpStringWithIntrinsic = Intrinsics.GetStringCompare(stringType.IsChar);
-				var callResult = CreateCall(cpStringWithIntrinsic, new[] { new Argument("op1", lhs), new Argument("op2", rhs) });
+				var cmpStringWithIntrinsic = Intrinsics.GetStringCompare(stringType.IsChar);
+				var callResult = CreateCall(cmpStringWithIntrinsic, new[] { new Argument("op1", lhs), new Argument("op2", rhs) });
 				var zeroValue = LLVMValueRef.CreateConstInt(LLVMTypeRef.Int32, 0);
 				return new RegisterValue(Builder.BuildICmp(GetICmpPredicate(cmpMapping, TypeSystem.Int32), callResult.Ref(), zeroValue), TypeSystem.Bool);
 			}
@@ -647,8 +645,8 @@ namespace EVRARO.Target.LLVM.Builder
 				var int8PtrToInt8PtrType = TypeSystem.CreatePointerType(int8PtrType);
 				var lhsRef = Builder.BuildBitCast(LoadValue(lhs), int8PtrToInt8PtrType.Ref());
 				var rhsRef = Builder.BuildBitCast(LoadValue(rhs), int8PtrToInt8PtrType.Ref());
-				var index = Intrinsics.GetReferenceEquals4Interfaces();
-				var callRef = Builder.BuildCall(index.Ref, new[] { lhsRef, rhsRef });
+				var referenceEqualsFunc = Intrinsics.GetReferenceEquals4Interfaces();
+				var callRef = Builder.BuildCall(referenceEqualsFunc.Ref, new[] { lhsRef, rhsRef });
 				var cmpPredicate = GetICmpPredicate(cmpMapping, type);
 				var icmpRef = Builder.BuildICmp(cmpPredicate, callRef, LLVMValueRef.CreateConstInt(LLVMTypeRef.Int16, 1));
 				return new RegisterValue(icmpRef, TypeSystem.Bool);
@@ -657,8 +655,8 @@ namespace EVRARO.Target.LLVM.Builder
 			{
 				var lhsRef = LoadValue(lhs);
 				var rhsRef = LoadValue(rhs);
-				var index = Intrinsics.GetOrDeclareCmpArrayWithBounds();
-				var callRef = Builder.BuildCall(index.Ref, new[] { lhsRef, rhsRef });
+				var cmpArrayWithBoundsFunc = Intrinsics.GetOrDeclareCmpArrayWithBounds();
+				var callRef = Builder.BuildCall(cmpArrayWithBoundsFunc.Ref, new[] { lhsRef, rhsRef });
 
 				if (cmpMapping == CmpMapping.NE)
 				{
@@ -802,9 +800,9 @@ namespace EVRARO.Target.LLVM.Builder
 					var arrayDeclaration = (LLVMArray)arrayType;
 					var arrayInstanceRef = HandleImplicitDeref(arrayInstance);
 					LLVMArrayDimension currentDimension = arrayDeclaration.FirstDimension;
-					foreach (var tpl in indices)
+					foreach (var index in indices)
 					{
-						var convertedIndex = ConvertAndNormalizIndex(tpl, currentDimension.LowerValue);
+						var convertedIndex = ConvertAndNormalizIndex(index, currentDimension.LowerValue);
 						arrayInstanceRef = Builder.BuildInBoundsGEP(arrayInstanceRef, new[] { zero, convertedIndex.Ref() });
 						currentDimension = currentDimension.NextDimension;
 					}
@@ -906,9 +904,9 @@ namespace EVRARO.Target.LLVM.Builder
 					implicitPtr = Builder.BuildStructGEP(implicitPtr, idx);
 				}
 
-				var implicitPtrInt = Builder.BuildPtrToInt(castedPointer, LLVMTypeRef.Int64);
-				var thisPtrInt = Builder.BuildPtrToInt(implicitPtr, LLVMTypeRef.Int64);
-				var diffPtrInt = Builder.BuildSub(implicitPtrInt, thisPtrInt);
+				var thisPtrInt = Builder.BuildPtrToInt(castedPointer, LLVMTypeRef.Int64);
+				var implicitPtrInt = Builder.BuildPtrToInt(implicitPtr, LLVMTypeRef.Int64);
+				var diffPtrInt = Builder.BuildSub(thisPtrInt, implicitPtrInt);
 
 				var byteType = TypeSystem.CreateBytePtr();
 				var bytePtr = Builder.BuildPointerCast(llvmThisPointer, byteType.Ref());
@@ -1101,14 +1099,14 @@ namespace EVRARO.Target.LLVM.Builder
 					break;
 				}
 
-				case LLVMPointer fromArrayPointer when fromArrayPointer.PointeeType is LLVMArray lFromArray1:
+				case LLVMPointer fromArrayPointer when fromArrayPointer.PointeeType is LLVMArray lFromArray:
 				{
 					if (toType is LLVMPointer toArrayPointer)
 					{
-						if (toArrayPointer.PointeeType is LLVMArrayWithBounds lToArrayWithBounds1)
+						if (toArrayPointer.PointeeType is LLVMArrayWithBounds lToArrayWithBounds)
 						{
 							LLVMValueRef loadedVal = LoadValue(value);
-							return new RegisterValue(ToArrayWithBounds(loadedVal, lFromArray1, lToArrayWithBounds1).Ref(), true);
+							return new RegisterValue(ToArrayWithBounds(loadedVal, lFromArray, lToArrayWithBounds).Ref(), true);
 						}
 
 						return BuildPointerValueCast();
@@ -1135,26 +1133,26 @@ namespace EVRARO.Target.LLVM.Builder
 					}
 
 					// convert to interface (with ref)
-					if (toType is LLVMPointer lToPointer2 && lToPointer2.PointeeType is LLVMInterfaceDescriptor toDescr2)
+					if (toType is LLVMPointer lToPointer && lToPointer.PointeeType is LLVMInterfaceDescriptor toDescr)
 					{
-						return CreateCastClassToInterface(toDescr2, lFromStruct, (LLVMValue)value);
+						return CreateCastClassToInterface(toDescr, lFromStruct, (LLVMValue)value);
 					}
 
 					break;
 				}
 
-				case LLVMArray lFromArray2:
+				case LLVMArray lFromArray:
 				{
-					if (toType is LLVMArray lToArray2)
+					if (toType is LLVMArray lToArray)
 					{
-						if (lFromArray2.ElementType.Equals(lToArray2.ElementType) && lFromArray2.CountOfElements == lToArray2.CountOfElements)
+						if (lFromArray.ElementType.Equals(lToArray.ElementType) && lFromArray.CountOfElements == lToArray.CountOfElements)
 						{
 							return BuildReferenceCast();
 						}
 					}
 					else if (toType is LLVMArrayWithBounds lToUnBoundArray)
 					{
-						return ToArrayWithBounds(value.Ref(), lFromArray2, lToUnBoundArray);
+						return ToArrayWithBounds(value.Ref(), lFromArray, lToUnBoundArray);
 					}
 
 					break;
@@ -1223,17 +1221,17 @@ namespace EVRARO.Target.LLVM.Builder
 			return CreateCall(Intrinsics.GetBSwap(typeRef), new[] { new Argument("id", new RegisterValue(value)) }).Ref();
 		}
 
-		private LLVMValueRef SetBit(LLVMValueRef sourceNenaRef, LLVMValueRef targetNenaRef, int bitOffset)
+		private LLVMValueRef SetBit(LLVMValueRef sourceRef, LLVMValueRef targetRef, int bitOffset)
 		{
-			LLVMTypeRef targetType = targetNenaRef.TypeOf;
-			LLVMValueRef ref4 = LLVMValueRef.CreateConstInt(targetType, (ulong)bitOffset);
-			LLVMValueRef sourcePrepared = Builder.BuildZExt(sourceNenaRef, targetType);
-			LLVMValueRef ref6 = Builder.BuildShl(sourcePrepared, ref4);
-			LLVMValueRef ref7 = LLVMValueRef.CreateConstInt(targetType, 1uL);
-			LLVMValueRef ref8 = Builder.BuildShl(ref7, ref4);
-			LLVMValueRef ref9 = Builder.BuildNot(ref8);
-			LLVMValueRef ref10 = Builder.BuildAnd(ref9, targetNenaRef);
-			return Builder.BuildOr(ref6, ref10);
+			LLVMTypeRef targetType = targetRef.TypeOf;
+			LLVMValueRef offsetVal = LLVMValueRef.CreateConstInt(targetType, (ulong)bitOffset);
+			LLVMValueRef sourcePrepared = Builder.BuildZExt(sourceRef, targetType);
+			LLVMValueRef shiftedSource = Builder.BuildShl(sourcePrepared, offsetVal);
+			LLVMValueRef one = LLVMValueRef.CreateConstInt(targetType, 1uL);
+			LLVMValueRef bitMask = Builder.BuildShl(one, offsetVal);
+			LLVMValueRef clearMask = Builder.BuildNot(bitMask);
+			LLVMValueRef clearedTarget = Builder.BuildAnd(clearMask, targetRef);
+			return Builder.BuildOr(shiftedSource, clearedTarget);
 		}
 
 		private LLVMValueRef GetBit(LLVMValueRef source, int bitOffset)
@@ -1365,11 +1363,11 @@ namespace EVRARO.Target.LLVM.Builder
 					if (llvmInputType.PointeeType is LLVMInterfaceDescriptor && llvmResultType.PointeeType is LLVMStruct resultPointeeType && resultPointeeType.ClassDescriptor != null)
 					{
 						var dynamicCastInterfaceToClass = Intrinsics.GetDynamicCastInterfaceToClass();
-						var inputValueOperand = Builder.BuildBitCast(resultPointeeType.ClassDescriptorInstance, i8ArrayType.Ref());
+						var resultTypeValueRef = Builder.BuildBitCast(resultPointeeType.ClassDescriptorInstance, i8ArrayType.Ref());
 
-						var inputValueOperand2 = Builder.BuildBitCast(LoadValue(inputValue), i8ArrayPtrType.Ref());
+						var inputValueOperand = Builder.BuildBitCast(LoadValue(inputValue), i8ArrayPtrType.Ref());
 
-						var rttiResultValue = Builder.BuildCall(dynamicCastInterfaceToClass.Ref, new LLVMValueRef[] { inputValueOperand, inputValueOperand2 });
+						var rttiResultValue = Builder.BuildCall(dynamicCastInterfaceToClass.Ref, new LLVMValueRef[] { resultTypeValueRef, inputValueOperand });
 
 						var resultPointerType = TypeSystem.CreatePointerType(resultPointeeType);
 						return new RegisterValue(Builder.BuildBitCast(rttiResultValue, resultPointerType.Ref()), resultPointerType, true);
@@ -1387,7 +1385,7 @@ namespace EVRARO.Target.LLVM.Builder
 						return new RegisterValue(Builder.BuildBitCast(rttiResultValue, resultPointerType.Ref()), resultPointerType, true);
 					}
 				}
-				else if (inputType is LLVMStruct llvmInputStruct && resultType is LLVMPointer llvmResultType1 && llvmResultType1.PointeeType is LLVMInterfaceDescriptor llvmInputDescr && llvmInputStruct.ClassDescriptor != null)
+				else if (inputType is LLVMStruct llvmInputStruct && resultType is LLVMPointer llvmResultType1 && llvmResultType1.PointeeType is LLVMInterfaceDescriptor llvmResultDescr && llvmInputStruct.ClassDescriptor != null)
 				{
 					var dynamicCastClassToInterface = Intrinsics.GetDynamicCastClassToInterface();
 
@@ -1396,7 +1394,7 @@ namespace EVRARO.Target.LLVM.Builder
 					CreateAssign(llvmInputStruct, inputValueOperandInst, new RegisterValue(inputValueOperand));
 					var inputValueOperand2 = Builder.BuildPointerCast(inputValueOperand, i8ArrayType.Ref());
 
-					var rttiResultValue = Builder.BuildCall(dynamicCastClassToInterface.Ref, new LLVMValueRef[] { LLVMValueRef.CreateConstInt(LLVMTypeRef.Int64, (ulong)llvmInputDescr.TypeId, true), inputValueOperand2 });
+					var rttiResultValue = Builder.BuildCall(dynamicCastClassToInterface.Ref, new LLVMValueRef[] { LLVMValueRef.CreateConstInt(LLVMTypeRef.Int64, (ulong)llvmResultDescr.TypeId, true), inputValueOperand2 });
 
 					return new RegisterValue(Builder.BuildBitCast(rttiResultValue, resultType.Ref()), resultType.AsLLVMType(), true);
 				}
@@ -1455,7 +1453,7 @@ namespace EVRARO.Target.LLVM.Builder
 		[NotNull]
 		private IDictionary<ILLVMType, IDictionary<ILLVMType, ConvertFunc>> InitializeConvertTable()
 		{
-			var result = new Dictionary<ILLVMType, IDictionary<ILLVMType, ConvertFunc>>
+			return new Dictionary<ILLVMType, IDictionary<ILLVMType, ConvertFunc>>
 			{
 				// convert from Double...
 				[TypeSystem.Double] = new Dictionary<ILLVMType, ConvertFunc>
@@ -1735,14 +1733,11 @@ namespace EVRARO.Target.LLVM.Builder
 					[TypeSystem.Char] = from => Builder.BuildTruncOrBitCast(LoadValue(from), TypeSystem.Char.Ref()),
 				}
 			};
-
-			return result;
 		}
 
 		private LLVMValueRef BuildRoundToEven(ILLVMType fromType, ILLVMType toType, IValue value)
 		{
-			var returnValue = CreateCall(Intrinsics.GetRoundToEven(toType, fromType), new[] { new Argument("value", value) });
-			return returnValue.Ref();
+			return CreateCall(Intrinsics.GetRoundToEven(toType, fromType), new[] { new Argument("value", value) }).Ref();
 		}
 
 		public IBasicBlock Build()
@@ -1754,8 +1749,8 @@ namespace EVRARO.Target.LLVM.Builder
 		{
 			Emit(delegate ()
 			{
-				var destLabel = Label2Bb(label);
-				Builder.BuildBr(destLabel);
+				var destBb = Label2Bb(label);
+				Builder.BuildBr(destBb);
 				Finished = true;
 			});
 		}
