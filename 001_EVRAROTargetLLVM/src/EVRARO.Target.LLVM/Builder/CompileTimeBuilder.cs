@@ -26,7 +26,7 @@ namespace EVRARO.Target.LLVM.Builder
             if (constClassInstance is null)
                 throw new ArgumentNullException(nameof(constClassInstance));
 
-            var typeRef = toType switch
+            var converted = toType switch
             {
                 LLVMPointer toPointerType when fromType is LLVMPointer fromPointerType =>
                     Convert(toPointerType.PointeeType, fromPointerType.PointeeType, constClassInstance, LLVMTypeRef.CreatePointer(toPointerType.PointeeType.Ref, 0u)),
@@ -34,7 +34,7 @@ namespace EVRARO.Target.LLVM.Builder
                 _ => Convert(toType, fromType, constClassInstance, toType.Ref())
             };
 
-            return new RegisterValue(typeRef, toType.AsLLVMType(), ((LLVMValue)constClassInstance).UseReferenceSemantic);
+            return new RegisterValue(converted, toType.AsLLVMType(), ((LLVMValue)constClassInstance).UseReferenceSemantic);
         }
 
         private static LLVMValueRef Convert([NotNull] IType toType, [NotNull] IType fromType, [NotNull] IValue constClassInstance, LLVMTypeRef toTypeRef) =>
@@ -69,7 +69,7 @@ namespace EVRARO.Target.LLVM.Builder
             var gepIndices = indices.ToList();
             gepIndices.Insert(0, 0); //starting from the first pointer
             
-            var args = gepIndices.Select((i) => LLVMValueRef.CreateConstInt(LLVMTypeRef.Int32, (uint) i, false))
+            var args = gepIndices.Select((i) => LLVMValueRef.CreateConstInt(LLVMTypeRef.Int32, i, false))
                                  .ToArray();
 
             var vtablePtr = LLVMValueRef.CreateConstGEP(constClassInstance.Ref(), args);

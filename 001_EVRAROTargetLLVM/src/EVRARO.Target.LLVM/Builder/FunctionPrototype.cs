@@ -23,7 +23,7 @@ namespace EVRARO.Target.LLVM.Builder
 		private void Initialize([CanBeNull] Parameter returnParameter,
 			[NotNull, ItemNotNull] IReadOnlyList<Parameter> parameters)
 		{
-			var ilvmTypes = DeclareFunction(returnParameter, parameters);
+			var passingTypes = DeclareFunction(returnParameter, parameters);
 
 			// process returnType
 			if (returnParameter != null!)
@@ -35,12 +35,12 @@ namespace EVRARO.Target.LLVM.Builder
 			for (var i = 0; i < parameters.Count; i++)
 			{
 				var parameter = parameters[i];
-				var iLlvmType = ilvmTypes[i];
+				var passingType = passingTypes[i];
 
-				var parameterSlot = Ref.GetParam((uint)i);
-				parameterSlot.Name = parameter.Name;
+				var incoming = Ref.GetParam((uint)i);
+				incoming.Name = parameter.Name;
 
-				var callParameter = new CallParameter(parameter, (uint)i, iLlvmType);
+				var callParameter = new CallParameter(parameter, (uint)i, passingType);
 				Parameters[parameter.Name] = callParameter;
 				if (parameter.IsInstance)
 				{

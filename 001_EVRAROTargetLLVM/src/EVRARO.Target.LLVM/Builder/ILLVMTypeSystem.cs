@@ -51,6 +51,6 @@ namespace EVRARO.Target.LLVM.Builder
         ILLVMType CreateAliasType(in FullyQualifiedName name, [NotNull] ILLVMType baseType);
 
         [NotNull, ItemNotNull]
-        IEnumerable<LLVMStruct> GetStructsWithCLassDescriptor();
+        IEnumerable<LLVMStruct> GetStructsWithClassDescriptor();
     }
 }

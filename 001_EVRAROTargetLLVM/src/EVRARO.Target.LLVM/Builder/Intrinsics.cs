@@ -462,11 +462,11 @@ namespace EVRARO.Target.LLVM.Builder
         {
             return GetOrDeclare("ax_cmp_ArrayWithBounds", () =>
             {
-                LLVMArrayWithBoundsStat stackArrayWithBoundsType = TypeSystem.ArrayWithBoundsStaticType;
+                LLVMArrayWithBoundsStat arrayWithBoundsStatType = TypeSystem.ArrayWithBoundsStaticType;
                 return Module.AddExternFunctionNonMangling("ax_cmp_ArrayWithBounds",
                     new Parameter(TypeSystem.Bool, "ret", ParameterDirection.Output),
-                    new Parameter(stackArrayWithBoundsType, "lhs", ParameterDirection.Input, ParameterPassing.ByReference),
-                    new Parameter(stackArrayWithBoundsType, "rhs", ParameterDirection.Input, ParameterPassing.ByReference));
+                    new Parameter(arrayWithBoundsStatType, "lhs", ParameterDirection.Input, ParameterPassing.ByReference),
+                    new Parameter(arrayWithBoundsStatType, "rhs", ParameterDirection.Input, ParameterPassing.ByReference));
             });
         }
         

@@ -11,11 +11,10 @@ namespace EVRARO.Target.LLVM.Builder
 		[NotNull]
 		public static LLVMArrayWithBounds New(in FullyQualifiedName name, [NotNull] ILLVMType elementType, LLVMArrayWithBoundsStat staticType)
 		{
-			var llvmArrayWithBounds = new LLVMArrayWithBounds(in name, elementType, staticType)
+			return new LLVMArrayWithBounds(in name, elementType, staticType)
 			{
 				DefaultInitializer = staticType.DefaultInitializer,
 			};
-			return llvmArrayWithBounds;
 		}
 
 		private LLVMArrayWithBounds(in FullyQualifiedName name, [NotNull] ILLVMType elementType, [NotNull] LLVMArrayWithBoundsStat staticType) : base(in name, staticType.Ref)

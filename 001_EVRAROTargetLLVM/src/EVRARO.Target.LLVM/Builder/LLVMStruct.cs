@@ -73,13 +73,13 @@ internal partial class LLVMStruct : ILLVMType
 			return null;
 		}
 
-		var i = InterfaceDescriptorInstances.FirstOrDefault(i => i.Descriptor == descriptor && i.ImplementingType == implementingType);
-		if (i == null)
+		var instance = InterfaceDescriptorInstances.FirstOrDefault(i => i.Descriptor == descriptor && i.ImplementingType == implementingType);
+		if (instance == null)
 		{
-			i = InterfaceDescriptorInstances.FirstOrDefault(i => i.Descriptor.IsDerivedFrom(descriptor));
+			instance = InterfaceDescriptorInstances.FirstOrDefault(i => i.Descriptor.IsDerivedFrom(descriptor));
 		}
 
-		return i;
+		return instance;
 	}
 
 	[NotNull]
@@ -115,7 +115,7 @@ internal partial class LLVMStruct : ILLVMType
 
 	public (IEnumerable<uint> path, LLVMInterfaceDescriptor? descriptor) GetPathToInterfaceVTable([NotNull] LLVMInterfaceDescriptor interfaceDescriptor)
 	{
-		LLVMInterfaceDescriptor? i = null;
+		LLVMInterfaceDescriptor? descriptor = null;
 		var path = new List<uint>();
 
 		void Append(LLVMStructField? member) => path.Add(member?.Idx ?? 0);
@@ -134,15 +134,15 @@ internal partial class LLVMStruct : ILLVMType
 
 		if (m != null)
 		{
-			i = m.AsInterfaceDescriptor();
+			descriptor = m.AsInterfaceDescriptor();
 		}
 
-		if (i == null)
+		if (descriptor == null)
 		{
 			return (Enumerable.Empty<uint>(), null);
 		}
 
-		return (path.AsEnumerable(), i);
+		return (path.AsEnumerable(), descriptor);
 	}
 
 	[System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]

@@ -179,18 +179,18 @@ namespace EVRARO.Target.LLVM.Builder
 
                 string fieldName = $"$iDesc_{interfaceType.Name}";
                 LLVMStruct baseType = BaseClass;
-                LLVMStruct baseForInt = baseType?.GetMemberRecursive(fieldName).Item2 ?? StructBuilder.StructDecl;
+                LLVMStruct implementingType = baseType?.GetMemberRecursive(fieldName).Item2 ?? StructBuilder.StructDecl;
 
-                VTableType singleBase = interfaceDescriptor.VTable;
-                VTableType shortenedVTable = VTableType.New(singleBase.Name.LocalName, TypeSystem.CreateBytePtr(), singleBase.Count);
-                var instance = new InterfaceDescriptorInstance(baseForInt, interfaceDescriptor, shortenedVTable);
+                VTableType interfaceVTable = interfaceDescriptor.VTable;
+                VTableType shortenedVTable = VTableType.New(interfaceVTable.Name.LocalName, TypeSystem.CreateBytePtr(), interfaceVTable.Count);
+                var instance = new InterfaceDescriptorInstance(implementingType, interfaceDescriptor, shortenedVTable);
                 var lattice = new InterfaceLattice();
                 lattice.AddMember(instance);
                 foreach (LLVMInterfaceDescriptor bi in interfaceDescriptor.MultiInheritanceLattice)
                 {
-                    singleBase = bi.VTable;
-                    shortenedVTable = VTableType.New(singleBase.Name.LocalName, TypeSystem.CreateBytePtr(), singleBase.Count);
-                    instance = new InterfaceDescriptorInstance(baseForInt, bi, shortenedVTable);
+                    interfaceVTable = bi.VTable;
+                    shortenedVTable = VTableType.New(interfaceVTable.Name.LocalName, TypeSystem.CreateBytePtr(), interfaceVTable.Count);
+                    instance = new InterfaceDescriptorInstance(implementingType, bi, shortenedVTable);
                     lattice.AddMember(instance);
                 }
 
@@ -249,7 +249,7 @@ namespace EVRARO.Target.LLVM.Builder
 
             private void InstantiateInterfaceDescriptors()
             {
-                InterfaceDescriptorInstance[] InterfaceDescriptors = InterfaceLattices.SelectMany(l => l.InterfaceDescriptorInstances).ToArray();
+                InterfaceDescriptorInstance[] descriptorInstances = InterfaceLattices.SelectMany(l => l.InterfaceDescriptorInstances).ToArray();
 
                 LLVMValueRef Instantiate(LLVMInterfaceDescriptor descriptor)
                 {
@@ -259,7 +259,7 @@ namespace EVRARO.Target.LLVM.Builder
                     return v;
                 }
                 
-                foreach (InterfaceDescriptorInstance descriptorInstance in InterfaceDescriptors)
+                foreach (InterfaceDescriptorInstance descriptorInstance in descriptorInstances)
                 {
                     LLVMInterfaceDescriptor descriptor = descriptorInstance.Descriptor;
                     descriptorInstance.Instance = Instantiate(descriptor);
@@ -271,7 +271,7 @@ namespace EVRARO.Target.LLVM.Builder
                     }
                 }
 
-                StructBuilder.StructDecl.InterfaceDescriptorInstances = InterfaceDescriptors;
+                StructBuilder.StructDecl.InterfaceDescriptorInstances = descriptorInstances;
             }
 
             [NotNull]
@@ -291,7 +291,7 @@ namespace EVRARO.Target.LLVM.Builder
             {
                 LLVMStructField[] members = ClassDescriptorMembers.ToArray();
                 LLVMTypeRef classStub = LLVMTypeRef.CreateStruct(members.Select(m => m.Type.Ref()).ToArray(), false);
-                var interfaceTableEntries = new List<(LLVMValueRef InstancePointer, long TypeId, InterfaceDescriptorInstance DescriptorInstance)>();
+                var interfaceTableEntries = new List<(LLVMValueRef DescriptorOffset, long TypeId, InterfaceDescriptorInstance DescriptorInstance)>();
                 void AddTableEntries(InterfaceDescriptorInstance descriptorInstance, LLVMInterfaceDescriptor interfaceDescriptor, ICollection<LLVMInterfaceDescriptor> createdInterfaces)
                 {
                     if (createdInterfaces.Contains(interfaceDescriptor))

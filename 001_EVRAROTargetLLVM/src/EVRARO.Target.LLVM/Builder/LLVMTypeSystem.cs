@@ -162,8 +162,7 @@ namespace EVRARO.Target.LLVM.Builder {
                 throw new ArgumentNullException(nameof(type));
             if (bytes == null)
                 throw new ArgumentNullException(nameof(bytes));
-            var ili = new LLVMValueInitializer(RegisterValue.NewImmediate(type.AsLLVMType(), bytes.ToArray()).Ref);
-            return ili;
+            return new LLVMValueInitializer(RegisterValue.NewImmediate(type.AsLLVMType(), bytes.ToArray()).Ref);
         }
 
         public IInitializer CreateArrayInitializer(IType type, IEnumerable<IInitializer> elementInitializers) {
@@ -177,8 +176,7 @@ namespace EVRARO.Target.LLVM.Builder {
 
             using (var enumerator = elementInitializers.GetEnumerator())
             {
-                var methodInitializer = new LLVMValueInitializer(CreateArrayInitializers(enumerator, array.FirstDimension, array).value);
-                return methodInitializer;
+                return new LLVMValueInitializer(CreateArrayInitializers(enumerator, array.FirstDimension, array).value);
             }
         }
         
@@ -192,8 +190,7 @@ namespace EVRARO.Target.LLVM.Builder {
             if (type is not LLVMStruct leafStruct)
                 throw new BuilderException("No struct type");
 
-            var structInitializer = new LLVMValueInitializer(CreateStructInitializers(leafStruct, leafStruct, memberInitializers));
-            return structInitializer;
+            return new LLVMValueInitializer(CreateStructInitializers(leafStruct, leafStruct, memberInitializers));
         }
         public IInitializer CreateReferenceInitializer(IType type, IValue globalValue) {
             if (type == null)
@@ -210,8 +207,7 @@ namespace EVRARO.Target.LLVM.Builder {
                     arrayType, ptrType));
             }
             
-            var valueInitializer = new LLVMValueInitializer(globalValue.Ref());
-            return valueInitializer;
+            return new LLVMValueInitializer(globalValue.Ref());
         }
 
         public IInitializer CreateStringInitializer(IType stringType, [NotNull] byte[] initialValue) {
@@ -228,7 +224,7 @@ namespace EVRARO.Target.LLVM.Builder {
             membInit.Add((llvmStringType.MaxCapacity.FullyQualifiedName,
                 new LLVMValueInitializer(LLVMValueRef.CreateConstInt(elementType, llvmStringType.Capacity)))
             );
-            var land = llvmStringType.DataArray.Type;
+            var dataArrayType = llvmStringType.DataArray.Type;
             if (llvmStringType.IsChar) {
                 var n = Math.Min(llvmStringType.Capacity, (uint) initialValue.Length);
                 membInit.Add((llvmStringType.CurrentLength.FullyQualifiedName,
@@ -239,7 +235,7 @@ namespace EVRARO.Target.LLVM.Builder {
                     => new LLVMValueInitializer(LLVMValueRef.CreateConstInt(elementType, v)));
                 arrayInit = arrayInit.Append(new LLVMValueInitializer(LLVMValueRef.CreateConstInt(elementType,0)));
 
-                membInit.Add((llvmStringType.DataArray.FullyQualifiedName, CreateArrayInitializer(land, arrayInit)));
+                membInit.Add((llvmStringType.DataArray.FullyQualifiedName, CreateArrayInitializer(dataArrayType, arrayInit)));
             }
             else {
                 if (initialValue.Length % 2 != 0)
@@ -260,7 +256,7 @@ namespace EVRARO.Target.LLVM.Builder {
                 arrayInit[n] = new LLVMValueInitializer(LLVMValueRef.CreateConstInt(elementType, 0));
 
                 membInit.Add(
-                    (llvmStringType.DataArray.FullyQualifiedName, CreateArrayInitializer(land, arrayInit))
+                    (llvmStringType.DataArray.FullyQualifiedName, CreateArrayInitializer(dataArrayType, arrayInit))
                 );
             }
 
@@ -285,7 +281,7 @@ namespace EVRARO.Target.LLVM.Builder {
             return new LLVMAliasType(name, baseType);
         }
 
-        public IEnumerable<LLVMStruct> GetStructsWithCLassDescriptor() => DeclaredTypes.Values.OfType<LLVMStruct>().Where(
+        public IEnumerable<LLVMStruct> GetStructsWithClassDescriptor() => DeclaredTypes.Values.OfType<LLVMStruct>().Where(
             s => s.ClassDescriptorInstance != default);
 
         public ILLVMType CreateBytePtr() => CreatePointerType(Byte8);
@@ -345,9 +341,9 @@ namespace EVRARO.Target.LLVM.Builder {
                 }
             }
 
-            var value2 = LLVMValueRef.CreateConstArray(elementType, values);
+            var arrayValue = LLVMValueRef.CreateConstArray(elementType, values);
             elementType = LLVMTypeRef.CreateArray(elementType, dimension.Count);
-            return (elementType, value2);
+            return (elementType, arrayValue);
         }
 
         private LLVMValueRef CreateStructInitializers(LLVMStruct @struct, LLVMStruct leafStruct,
@@ -394,10 +390,10 @@ namespace EVRARO.Target.LLVM.Builder {
                 }
                 else
                 {
-                    var memberInitializerIdentifier =
+                    var memberInitializer =
                         memberInitializers.FirstOrDefault(mi => mi.name == member.FullyQualifiedName).initializer ??
                         member.Initializer;
-                    initializers[member.Idx] = ((LLVMValueInitializer) memberInitializerIdentifier).InitialValue;
+                    initializers[member.Idx] = ((LLVMValueInitializer) memberInitializer).InitialValue;
                 }
             }
 

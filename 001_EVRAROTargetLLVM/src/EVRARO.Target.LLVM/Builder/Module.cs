@@ -73,23 +73,23 @@ namespace EVRARO.Target.LLVM.Builder
             LLVMTypeSystem = new LLVMTypeSystem(Ref);
             Intrinsics = new Intrinsics(this);
             
-            LLVMModuleRef c = Ref; 
+            LLVMModuleRef moduleRef = Ref; 
             switch (builderParams.NativeTarget)
             {
                 case NativeTarget.Independent:
                     if (!IsWindows) goto case NativeTarget.x86_64_pc_linux_gnu; 
                     else goto case NativeTarget.x86_64_pc_windows_msvc;
                 case NativeTarget.x86_64_pc_windows_msvc:
-                    c.Target = "x86_64-pc-windows-msvc";
-                    c.DataLayout = DataLayoutWindows;
+                    moduleRef.Target = "x86_64-pc-windows-msvc";
+                    moduleRef.DataLayout = DataLayoutWindows;
                     break;
                 case NativeTarget.x86_64_pc_linux_gnu:
-                    c.Target = "x86_64-pc-linux-gnu"; 
-                    c.DataLayout = DataLayoutLinux; 
+                    moduleRef.Target = "x86_64-pc-linux-gnu"; 
+                    moduleRef.DataLayout = DataLayoutLinux; 
                     break;
                 case NativeTarget.wasm32_wasi:
-                    c.Target = "wasm32-unknown-wasi";
-                    c.DataLayout = DataLayoutWasm;
+                    moduleRef.Target = "wasm32-unknown-wasi";
+                    moduleRef.DataLayout = DataLayoutWasm;
                     break;
             }
 
@@ -222,13 +222,13 @@ namespace EVRARO.Target.LLVM.Builder
             {
                 byte[]? bytesOfString = Encoding.ASCII.GetBytes(name.ToString()).Append((byte)0x00).ToArray();
                 LLVMTypeRef charT = TypeSystem.Char.Ref();
-                LLVMValueRef nameStrPtr = LLVMValueRef.CreateConstArray(charT, 
+                LLVMValueRef nameStrArray = LLVMValueRef.CreateConstArray(charT, 
                     bytesOfString.Select(c => LLVMValueRef.CreateConstInt(charT, c)).ToArray());
 
                 LLVMValueRef nameStrVar = Ref.AddGlobal(
                     LLVMTypeRef.CreateArray(charT, (uint)bytesOfString.Length),
                     $"$io_{name}");
-                nameStrVar.Initializer = nameStrPtr;
+                nameStrVar.Initializer = nameStrArray;
                 nameStrVar.IsGlobalConstant = true;
                 nameStrVar.Linkage = LLVMLinkage.LLVMInternalLinkage;
                 LLVMValue nameStr =
@@ -401,7 +401,7 @@ namespace EVRARO.Target.LLVM.Builder
                 WriteToStream(stream);
             }
 
-            using Stream metaStream = StreamFactory.Create("target-meta-llvm.json");
+            using Stream metaStream = StreamFactory.Create(LLVMTargetMeta.ResourceName);
             
             LLVMTargetMetaWriter.Write(new LLVMTargetMeta() {AbiVersion = LLVMBuilder.CurrentAbiVersion, Target = Ref.Target, DataLayout = Ref.DataLayout}, 
                 metaStream);
@@ -428,7 +428,7 @@ namespace EVRARO.Target.LLVM.Builder
 
         private void InitializeClassAndInterfaceDescriptors()
         {
-            foreach (LLVMStruct @class in LLVMTypeSystem.GetStructsWithCLassDescriptor())
+            foreach (LLVMStruct @class in LLVMTypeSystem.GetStructsWithClassDescriptor())
             {
                 InitializeClassDescriptor(@class);
 
@@ -627,12 +627,12 @@ namespace EVRARO.Target.LLVM.Builder
         private static (Stream resourceStream, StreamType type) ReadResource(string runtimeFolder, ILibrary library)
         {
             Stream resourceStream;
-            resourceStream = TryReadRuntimeResourceResource(runtimeFolder, library, library.Name + ".bc");
+            resourceStream = TryReadRuntimeResource(runtimeFolder, library, library.Name + ".bc");
             if (resourceStream != null)
             {
                 return (resourceStream, StreamType.Bitcode);    
             }
-            resourceStream = TryReadRuntimeResourceResource(runtimeFolder, library, library.Name + ".ll");
+            resourceStream = TryReadRuntimeResource(runtimeFolder, library, library.Name + ".ll");
             if (resourceStream != null)
             {
                 return (resourceStream, StreamType.Ll);
@@ -642,7 +642,7 @@ namespace EVRARO.Target.LLVM.Builder
                 $"Missing library file '{library.Name} as ll or bc file'.");
         }
 
-        private static Stream TryReadRuntimeResourceResource(string runtimeFolder, ILibrary library, string filename)
+        private static Stream TryReadRuntimeResource(string runtimeFolder, ILibrary library, string filename)
         {
             Stream resourceStream = library.OpenResource(runtimeFolder + "/" + filename);
             if (resourceStream == null)
@@ -655,7 +655,7 @@ namespace EVRARO.Target.LLVM.Builder
 
         private static void CheckAbiVersion([NotNull] ILibrary library)
         {
-            using Stream? stream = library.OpenResource("target-meta-llvm.json");
+            using Stream? stream = library.OpenResource(LLVMTargetMeta.ResourceName);
             Version libraryAbiVersion = stream == null
                 ? new Version(1, 0, 0)
                 : LLVMTargetMetaReader.Read(stream).AbiVersion;

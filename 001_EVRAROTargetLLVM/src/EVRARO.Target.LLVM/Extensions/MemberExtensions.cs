@@ -18,10 +18,10 @@ namespace EVRARO.Target.LLVM.Extensions
                 {
                     if (memberInterface == interfaceDescriptor || memberInterface.IsDerivedFrom(interfaceDescriptor))
                     {
-                        var buildIndex = memberInterface.GetRelativeIndexOfInheritanceLatticeMember(interfaceDescriptor);
+                        var relativeIndex = memberInterface.GetRelativeIndexOfInheritanceLatticeMember(interfaceDescriptor);
 
-                        return buildIndex.HasValue
-                                   ? members[(int)(i + buildIndex.Value)]
+                        return relativeIndex.HasValue
+                                   ? members[(int)(i + relativeIndex.Value)]
                                    : member;
                     }
                 }

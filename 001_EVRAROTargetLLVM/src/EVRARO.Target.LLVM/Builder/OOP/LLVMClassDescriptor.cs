@@ -24,7 +24,7 @@ namespace EVRARO.Target.LLVM.Builder.OOP
             var numInterfaces = new LLVMStructField((FullyQualifiedName)"$num_itf", typeSystem.Int16, ++i, typeSystem.Int16.DefaultInitializer);
             var interfaceTablePtrType = typeSystem.CreatePointerType(interfaceTable);
             var interfacesPtr = new LLVMStructField((FullyQualifiedName)"$itf_table", interfaceTablePtrType, ++i, interfaceTablePtrType.DefaultInitializer);
-            var vTablePtr = new LLVMStructField((FullyQualifiedName)"$vTable", vTable, ++i, vTable.DefaultInitializer);
+            var vTableMember = new LLVMStructField((FullyQualifiedName)"$vTable", vTable, ++i, vTable.DefaultInitializer);
 
             var llvmClassDescriptor = new LLVMClassDescriptor(name, llvmStructType, vTable)
             {
@@ -34,7 +34,7 @@ namespace EVRARO.Target.LLVM.Builder.OOP
                     instanceByteSize,
                     numInterfaces,
                     interfacesPtr,
-                    vTablePtr
+                    vTableMember
                 },
             };
             llvmStructType.StructSetBody(llvmClassDescriptor.Members.Select(m => m.Type.Ref()).ToArray(), false);

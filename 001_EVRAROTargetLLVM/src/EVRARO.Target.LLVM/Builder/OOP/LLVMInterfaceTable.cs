@@ -11,7 +11,7 @@ namespace EVRARO.Target.LLVM.Builder.OOP
     {
         [NotNull]
         public static LLVMInterfaceTable New([NotNull] ILLVMTypeSystem typeSystem, [NotNull] string name,
-            [NotNull] IReadOnlyList<(LLVMValueRef functionPtr, long typeId, InterfaceDescriptorInstance descriptorInstance)> entries)
+            [NotNull] IReadOnlyList<(LLVMValueRef descriptorOffset, long typeId, InterfaceDescriptorInstance descriptorInstance)> entries)
         {
             var entryType = typeSystem.InterfaceTableEntryType;
             var arrayType = LLVMTypeRef.CreateArray(entryType.Ref, (uint) entries.Count);
@@ -20,7 +20,7 @@ namespace EVRARO.Target.LLVM.Builder.OOP
             var initializer = typeSystem.CreateArrayInitializer(tableType, entries
                 .Select(e => typeSystem.CreateStructuredTypeInitializer(entryType, new[]
                 {
-                    (entryType.DescriptorOffset.FullyQualifiedName, new LLVMValueInitializer(e.functionPtr) as IInitializer),
+                    (entryType.DescriptorOffset.FullyQualifiedName, new LLVMValueInitializer(e.descriptorOffset) as IInitializer),
                     (entryType.TypeInfo.FullyQualifiedName, new LLVMValueInitializer(LLVMValueRef.CreateConstInt(entryType.TypeInfo.Type.Ref(), (ulong) e.typeId, false))),
                     (entryType.DescriptorInstance.FullyQualifiedName, new LLVMValueInitializer(LLVMValueRef.CreateConstPointerCast(e.descriptorInstance.Instance, entryType.DescriptorInstance.Type.Ref()))),
                 })));

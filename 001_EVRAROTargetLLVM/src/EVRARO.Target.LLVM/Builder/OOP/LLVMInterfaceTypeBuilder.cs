@@ -117,9 +117,9 @@ namespace EVRARO.Target.LLVM.Builder.OOP
             }
 
             var vFuncPtr = TypeSystem.CreateBytePtr();
-            var typeInfo = VTableType.New($"$vTable_{InterfaceDescriptorDecl.Name}", vFuncPtr, FunctionCount);
-            InterfaceDescriptorDecl.SetBody(TypeSystem, typeInfo, baseInterfaces);
-            return typeInfo;
+            var vTable = VTableType.New($"$vTable_{InterfaceDescriptorDecl.Name}", vFuncPtr, FunctionCount);
+            InterfaceDescriptorDecl.SetBody(TypeSystem, vTable, baseInterfaces);
+            return vTable;
         }
     }
 }
