@@ -109,8 +109,8 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
             throw new ArgumentNullException(nameof(location));
          }
 
-         if (arrayType is LLVMArrayWithBounds ibwc) {
-            ibwc.TypeDebugInfo = this.CreateArrayWithBoundsDI(ibwc);
+         if (arrayType is LLVMArrayWithBounds arrayWithBounds) {
+            arrayWithBounds.TypeDebugInfo = this.CreateArrayWithBoundsDI(arrayWithBounds);
             return;
          }
 
@@ -218,8 +218,8 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
 
       private LLVMMetadataRef CreateArrayWithBoundsDI([NotNull] LLVMArrayWithBounds arrayWithBounds)
       {
-         LLVMTypeRef int8PointerType = LLVMTypeRef.CreatePointer(arrayWithBounds.ElementType.Ref, 0);
-         return ScalarDIBuilder.CreatePointerTypeDI(this.DebugContext, new LLVMPointer(int8PointerType, arrayWithBounds.ElementType));
+         LLVMTypeRef elementPointerType = LLVMTypeRef.CreatePointer(arrayWithBounds.ElementType.Ref, 0);
+         return ScalarDIBuilder.CreatePointerTypeDI(this.DebugContext, new LLVMPointer(elementPointerType, arrayWithBounds.ElementType));
       }
    }
 }

@@ -47,8 +47,8 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
          var enumeratorDiArr = new LLVMOpaqueMetadata*[this.EnumValues.Count];
          for (int i = 0; i < this.EnumValues.Count; i++) {
             (string enumValueName, long value) = this.EnumValues[i];
-            using var mn = new MarshaledString(enumValueName);
-            enumeratorDiArr[i] = LLVM.DIBuilderCreateEnumerator(this.DebugContext.DIBuilder, mn, mn.Length, value, IsUnsigned: 0); // false
+            using var marshaledName = new MarshaledString(enumValueName);
+            enumeratorDiArr[i] = LLVM.DIBuilderCreateEnumerator(this.DebugContext.DIBuilder, marshaledName, marshaledName.Length, value, IsUnsigned: 0); // false
          }
 
          LLVMMetadataRef file = this.DebugLocation.GetFile(this.DebugContext.DIBuilder);

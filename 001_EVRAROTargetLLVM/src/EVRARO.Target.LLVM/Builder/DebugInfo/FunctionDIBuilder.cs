@@ -107,7 +107,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
                 .Select(cp => new Parameter(cp.Type, cp.Name, cp.Direction, cp.Passing, false, null))
                 .ToArray();
             FullyQualifiedName qualifiedName = Function.Name;
-            using MarshaledString function =
+            using MarshaledString mangledName =
                 new MarshaledString(Mangling.MangleFunction(ref qualifiedName, parameters));
             uint line = (uint) DebugLocation.StartLine;
             LLVMMetadataRef subroutineDi = CreateSubroutineType(file);
@@ -123,7 +123,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
             }
 
             Function.DebugInfo = LLVM.DIBuilderCreateFunction(DebugContext.DIBuilder, ParentScope, functionName.Value, functionName.Length,
-                function.Value, function.Length, file, line,
+                mangledName.Value, mangledName.Length, file, line,
                 subroutineDi, 1, 1, line, flags, 0);
             Function.DebugLocation = DebugLocation;
             LLVM.SetSubprogram(Function.Ref, Function.DebugInfo);
@@ -131,8 +131,8 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
 
         public unsafe LLVMMetadataRef CreateSubroutineType(LLVMMetadataRef file)
         {
-            int cnt = Function.Parameters.Count + 1; // the return type, then the parameters
-            var dis = new LLVMOpaqueMetadata*[cnt];
+            int typeCount = Function.Parameters.Count + 1; // the return type, then the parameters
+            var dis = new LLVMOpaqueMetadata*[typeCount];
             if (Function.ReturnParameter.HasValue)
             {
                 CallParameter cp = Function.ReturnParameter.Value;
@@ -161,9 +161,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
 
             fixed (LLVMOpaqueMetadata** dis_ = dis)
             {
-                LLVMMetadataRef subroutineDi =
-                    LLVM.DIBuilderCreateSubroutineType(DebugContext.DIBuilder, file, dis_, (uint) dis.Length, LLVMDIFlags.LLVMDIFlagZero);
-                return subroutineDi;
+                return LLVM.DIBuilderCreateSubroutineType(DebugContext.DIBuilder, file, dis_, (uint) dis.Length, LLVMDIFlags.LLVMDIFlagZero);
             }
         }
 
@@ -188,7 +186,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
                     ? LLVMDIFlags.LLVMDIFlagTypePassByValue
                     : LLVMDIFlags.LLVMDIFlagTypePassByReference;
 
-            var parameterType = (LLVMMetadataRef) parameter.PassingType.TypeDebugInfo;
+            var parameterType = parameter.PassingType.TypeDebugInfo;
 
             if (parameter.Type is LLVMString t)
             {
@@ -199,7 +197,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
                 }
                 else
                 {
-                    parameterType = (LLVMMetadataRef) parameter.Type.TypeDebugInfo;
+                    parameterType = parameter.Type.TypeDebugInfo;
                 }
             }
             
@@ -295,8 +293,7 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
 
         private unsafe LLVMMetadataRef CreateLLVMStartDebugLocation([NotNull] DebugLocation debugLocation, LLVMMetadataRef functionDI)
         {
-            LLVMMetadataRef di = LLVM.DIBuilderCreateDebugLocation(DebugContext.Module.Context, (uint) debugLocation.StartLine, (uint) debugLocation.StartColumn, functionDI, null);
-            return di;
+            return LLVM.DIBuilderCreateDebugLocation(DebugContext.Module.Context, (uint) debugLocation.StartLine, (uint) debugLocation.StartColumn, functionDI, null);
         }
     }
 }

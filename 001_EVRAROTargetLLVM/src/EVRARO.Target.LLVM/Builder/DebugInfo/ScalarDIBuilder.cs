@@ -21,12 +21,11 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
                 }
             }
             using MarshaledString n = new MarshaledString(name);
-            uint content;
-            content = ToDwarfTypeKind(type);
+            uint encoding;
+            encoding = ToDwarfTypeKind(type);
             LLVMTargetDataRef dl = debugContext.TargetData;
             ulong bits = LLVM.SizeOfTypeInBits(dl, type.Ref);
-            LLVMMetadataRef result = LLVM.DIBuilderCreateBasicType(debugContext.DIBuilder, n.Value, n.Length, Math.Max(8uL, bits), content, LLVMDIFlags.LLVMDIFlagZero);
-            return result;
+            return LLVM.DIBuilderCreateBasicType(debugContext.DIBuilder, n.Value, n.Length, Math.Max(8uL, bits), encoding, LLVMDIFlags.LLVMDIFlagZero);
         }
         
         public static unsafe LLVMMetadataRef CreatePointerTypeDI([NotNull] DebugContext debugContext, [NotNull] LLVMPointer pointer)
@@ -34,16 +33,14 @@ namespace EVRARO.Target.LLVM.Builder.DebugInfo
              LLVMTypeRef llvmCharPointer = LLVMTypeRef.CreatePointer(LLVMTypeRef.Int8, 0);
              ulong pointerSize = LLVM.ABISizeOfType(debugContext.TargetData, llvmCharPointer) * 8;
              uint pointerAlignment = LLVM.ABIAlignmentOfType(debugContext.TargetData, llvmCharPointer) * 8;
-             LLVMMetadataRef pointeeType = (LLVMMetadataRef) pointer.PointeeType.TypeDebugInfo;
-             LLVMMetadataRef result = LLVM.DIBuilderCreatePointerType(debugContext.DIBuilder, pointeeType, pointerSize, pointerAlignment, 0, null, UIntPtr.Zero);
-            return result;
+             LLVMMetadataRef pointeeType = pointer.PointeeType.TypeDebugInfo;
+            return LLVM.DIBuilderCreatePointerType(debugContext.DIBuilder, pointeeType, pointerSize, pointerAlignment, 0, null, UIntPtr.Zero);
         }
 
         public static unsafe LLVMMetadataRef BuildTypedef(LLVMMetadataRef fromType, [NotNull] string aliasName, [NotNull] DebugContext debugContext, LLVMMetadataRef parentScope, [CanBeNull] DebugLocation location, uint alignmentInBits)
         {
-            using MarshaledString aliasName_ = new MarshaledString(aliasName);
-            LLVMMetadataRef result = LLVM.DIBuilderCreateTypedef(debugContext.DIBuilder, fromType, aliasName_.Value, aliasName_.Length, location?.GetFile(debugContext.DIBuilder) ?? default, (uint) (location?.StartLine ?? 0), parentScope, alignmentInBits);
-            return result;
+            using MarshaledString marshaledAliasName = new MarshaledString(aliasName);
+            return LLVM.DIBuilderCreateTypedef(debugContext.DIBuilder, fromType, marshaledAliasName.Value, marshaledAliasName.Length, location?.GetFile(debugContext.DIBuilder) ?? default, (uint) (location?.StartLine ?? 0), parentScope, alignmentInBits);
         }
         
         private static uint ToDwarfTypeKind([NotNull] ILLVMType llvmType)
