@@ -37,10 +37,10 @@ namespace EVRARO.IoAbstraction.File
 
                 if (!wms.CanRead) 
                 {
-                    var msr = new WrappedMemoryStream();
-                    msr.Write(wms.GetBuffer(), 0, (int)wms.LengthBeforeDisposing);
-                    msr.Position = 0;
-                    Name2Stream[name] = wms = msr;
+                    var reopened = new WrappedMemoryStream();
+                    reopened.Write(wms.GetBuffer(), 0, (int)wms.LengthBeforeDisposing);
+                    reopened.Position = 0;
+                    Name2Stream[name] = wms = reopened;
                 }
 
                 if (truncate)
@@ -155,12 +155,12 @@ namespace EVRARO.IoAbstraction.File
             var inputs = new List<IInput>();
             foreach (var inputProvider in InputProviders)
             {
-                var inp = inputProvider.GetInputs(fileExt);
+                var providerInputs = inputProvider.GetInputs(fileExt);
 
-                if (inp == null)
+                if (providerInputs == null)
                     return null  ;
                 
-                inputs.AddRange(inp);
+                inputs.AddRange(providerInputs);
             }
 
             return inputs;
@@ -173,8 +173,8 @@ namespace EVRARO.IoAbstraction.File
 
             isDisposed = true;
 
-            foreach (var idisp in InputProviders.OfType<IDisposable>())
-                idisp.Dispose();
+            foreach (var disposable in InputProviders.OfType<IDisposable>())
+                disposable.Dispose();
         }
     }
 
@@ -327,7 +327,7 @@ namespace EVRARO.IoAbstraction.File
 
             try
             {
-                CreateArchiveFromFolder(ArchiveName, (InMemoryOutput)MemoryOutput.GetOutput());
+                CreateArchiveFromOutput(ArchiveName, (InMemoryOutput)MemoryOutput.GetOutput());
             }
             catch (Exception e)
             {
@@ -337,15 +337,15 @@ namespace EVRARO.IoAbstraction.File
             IsDisposed = true;
         }
 
-        private static void CreateArchiveFromFolder([NotNull] string archiveName, InMemoryOutput output)
+        private static void CreateArchiveFromOutput([NotNull] string archiveName, InMemoryOutput output)
         {
             var filePaths = output.EnumerateStreamNames().ToList() ;
             if (!filePaths.Any())
                 return;
 
-            var fullPath = Path.GetDirectoryName(Path.GetFullPath(archiveName));
-            if (!Directory.Exists(fullPath))
-                Directory.CreateDirectory(fullPath);
+            var archiveDirectory = Path.GetDirectoryName(Path.GetFullPath(archiveName));
+            if (!Directory.Exists(archiveDirectory))
+                Directory.CreateDirectory(archiveDirectory);
 
             if (System.IO.File.Exists(archiveName))
                 System.IO.File.Delete(archiveName);
