@@ -782,7 +782,7 @@ namespace EVRARO.Target.LLVM.Builder
 						LLVMValueRef gep2CurrentBoundsValue = Builder.BuildGEP(allBounds, new[] { LLVMValueRef.CreateConstInt(LLVMTypeRef.Int32, curIdx) }, $"$bounds{curIdx}");
 
 						LLVMValueRef lowerBound = Builder.BuildLoad(Builder.BuildStructGEP(gep2CurrentBoundsValue, LLVMArrayBounds.Lower.Idx), $"$lowerBound{curIdx}");
-						LLVMValue normalizedIndex = ConvertAndNormalizIndex(index, new RegisterValue(lowerBound));
+						LLVMValue normalizedIndex = ConvertAndNormalizeIndex(index, new RegisterValue(lowerBound));
 						LLVMValueRef countNextDims = Builder.BuildLoad(Builder.BuildStructGEP(gep2CurrentBoundsValue, LLVMArrayBounds.CountNextDims.Idx), $"$countNextDims{curIdx}");
 
 						currentIndex = CreateAdd(normalizedIndex.Type, currentIndex, CreateMul(normalizedIndex.Type, normalizedIndex, new RegisterValue(countNextDims)));
@@ -802,7 +802,7 @@ namespace EVRARO.Target.LLVM.Builder
 					LLVMArrayDimension currentDimension = arrayDeclaration.FirstDimension;
 					foreach (var index in indices)
 					{
-						var convertedIndex = ConvertAndNormalizIndex(index, currentDimension.LowerValue);
+						var convertedIndex = ConvertAndNormalizeIndex(index, currentDimension.LowerValue);
 						arrayInstanceRef = Builder.BuildInBoundsGEP(arrayInstanceRef, new[] { zero, convertedIndex.Ref() });
 						currentDimension = currentDimension.NextDimension;
 					}
@@ -813,7 +813,7 @@ namespace EVRARO.Target.LLVM.Builder
 		}
 
 		[NotNull]
-		private LLVMValue ConvertAndNormalizIndex((IType type, IValue value) index, IValue lowerBound)
+		private LLVMValue ConvertAndNormalizeIndex((IType type, IValue value) index, IValue lowerBound)
 		{
 			(var idxType, var idxVal) = index;
 			var convertedIndex = CreateConvert(TypeSystem.Int32, idxType, idxVal);
